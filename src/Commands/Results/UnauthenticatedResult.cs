@@ -1,0 +1,8 @@
+using CSharpFunctionalExtensions;
+
+namespace CalroLia.Commands.Results
+{
+    public class UnauthenticatedResult
+    {
+    }
+}

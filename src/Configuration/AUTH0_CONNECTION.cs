@@ -1,0 +1,15 @@
+using System.Configuration;
+using ConfigInjector;
+using CalroLia.Configuration.Providers;
+using CalroLia.Features.Logging;
+
+namespace CalroLia.Configuration
+{
+    /// <summary>
+    /// Connection name for the hosted identity provider, read from configuration.
+    /// </summary>
+    public class AUTH0_CONNECTION : ConfigurationSetting<string>
+    {
+        
+    }
+}
