@@ -51,7 +51,7 @@ namespace CalroLia.Commands
             // Stops before any network call when the user is not signed in.
             if (!_authenticator.IsUserAuthenticated())
             {
-                return Result.Fail<UnauthenticatedResult>("You are not currently authenticated!");
+                return Result.Failure<UnauthenticatedResult>("You are not currently authenticated!");
             }
 
             var messageParameters = new MessageParameters
@@ -64,10 +64,10 @@ namespace CalroLia.Commands
 
             if (fileInformation == null)
             {
-                return Result.Fail("Failed to get file information");
+                return Result.Failure("Failed to get file information");
             }
             
-            var downloadResult = Result.Ok();
+            var downloadResult = Result.Success();
             
             // An existing local copy is downloaded again only if it differs from the remote one;
             // otherwise it is attached as it is.
@@ -93,7 +93,7 @@ namespace CalroLia.Commands
             
             if (downloadResult.IsFailure)
             {
-                return Result.Fail(downloadResult.Error);
+                return Result.Failure(downloadResult.Error);
             }
             
             var attachments = new[] { new System.IO.FileInfo(fileInformation.FullLocalPathAndFilename) };
@@ -123,7 +123,7 @@ namespace CalroLia.Commands
             
             if (!unlockDocumentResult.Succeeded)
             {
-                return Result.Fail(unlockDocumentResult.FailureReason);
+                return Result.Failure(unlockDocumentResult.FailureReason);
             }
 
             // Refresh notification runs only after a successful unlock.
@@ -131,10 +131,10 @@ namespace CalroLia.Commands
 
             if (!refreshResult.Succeeded)
             {
-                return Result.Fail(refreshResult.FailureReason);
+                return Result.Failure(refreshResult.FailureReason);
             }
             
-            return Result.Ok();
+            return Result.Success();
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System.Configuration;
 using ConfigInjector;
 using CalroLia.Configuration.Providers;
-using CalroLia.Features.Logging;
 
 namespace CalroLia.Configuration
 {

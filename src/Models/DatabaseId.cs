@@ -16,9 +16,9 @@ namespace CalroLia.Models
 
         public static Result<DatabaseId> Create(int value)
         {
-            if (value > 0) return Result.Ok(new DatabaseId(value));
+            if (value > 0) return Result.Success(new DatabaseId(value));
 
-            return Result.Fail<DatabaseId>("Id must be grater than zero");
+            return Result.Failure<DatabaseId>("Id must be grater than zero");
         }
 
         /// <summary>

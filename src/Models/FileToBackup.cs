@@ -20,7 +20,7 @@ namespace CalroLia.Models
         public static Result<FileToBackup> Create(Maybe<string> fileNameAndPath)
         {
             return fileNameAndPath.ToResult("Filename and path can not be empty")
-                .OnSuccess(fileName => fileName.Trim())
+                .Map(fileName => fileName.Trim())
                 .Ensure(fileName => fileName != string.Empty, "Filename and path can not be empty")
                 .Ensure(fileName => !fileName.EndsWith("/"), "Filename and path can not end with a forward slash")
                 .Ensure(fileName => !fileName.EndsWith("\\"), "Filename and path can not end with a back slash")

@@ -34,7 +34,7 @@ namespace CalroLia.Models
         /// </summary>
         public static Result<FileToUpload> Create(FullProfile profile, DatabaseId databaseId)
         {
-            return Result.Ok(new FileToUpload(profile.FileToProfile.NameAndPath, profile.NewFilename.Value, 
+            return Result.Success(new FileToUpload(profile.FileToProfile.NameAndPath, profile.NewFilename.Value, 
                 databaseId.Value, profile.Client, profile.IsForADocument)); 
         }
 

@@ -19,9 +19,9 @@ namespace CalroLia.Models
         /// </summary>
         public static Result<GeneralMessage> Create(string value)
         {
-            if (!string.IsNullOrEmpty(value)) return Result.Ok(new GeneralMessage(value)); // wrapping response in Result monad.
+            if (!string.IsNullOrEmpty(value)) return Result.Success(new GeneralMessage(value)); // wrapping response in Result monad.
 
-            return Result.Fail<GeneralMessage>("Message to display can not be null or empty");
+            return Result.Failure<GeneralMessage>("Message to display can not be null or empty");
         }
 
         protected override bool EqualsCore(GeneralMessage other)

@@ -19,9 +19,9 @@ namespace CalroLia.Models
         /// </summary>
         public static Result<GeneralMessageTitle> Create(string value)
         {
-            if (!string.IsNullOrEmpty(value)) return Result.Ok(new GeneralMessageTitle(value)); // wrapping response in Result monad.
+            if (!string.IsNullOrEmpty(value)) return Result.Success(new GeneralMessageTitle(value)); // wrapping response in Result monad.
 
-            return Result.Fail<GeneralMessageTitle>("Message to display can not be null or empty");
+            return Result.Failure<GeneralMessageTitle>("Message to display can not be null or empty");
         }
 
         protected override bool EqualsCore(GeneralMessageTitle other)

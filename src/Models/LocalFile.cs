@@ -58,13 +58,13 @@ namespace CalroLia.Models
                     "Path must contain a root")
                 .Ensure(filenameAndPath => FileExists(filenameAndPath),
                     "File must exist")
-                .OnFailure(failure => Result.Fail<LocalFile>(failure))
+                .TapError(failure => Result.Failure<LocalFile>(failure))
                 .Map(Filename.Create)
-                .OnBoth(filename =>
+                .Finally(filename =>
                 {
                     // Carries a Filename validation failure through as a LocalFile failure.
-                    if (!filename.IsSuccess) return Result.Fail<LocalFile>(filename.Error);
-                    return Result.Ok(new LocalFile(nameAndPath, filename.Value.Value));
+                    if (!filename.IsSuccess) return Result.Failure<LocalFile>(filename.Error);
+                    return Result.Success(new LocalFile(nameAndPath, filename.Value.Value));
                 });
         }
 

@@ -134,26 +134,26 @@ namespace CalroLia.Services
 					await fileStream.FlushAsync();
 				}
 
-				return Result.Ok();
+				return Result.Success();
 			}
 			catch (IOException ioError)
 			{
 				_logger.Error(ioError, "Error while saving file content to local drive. File was {File}.", fileInformation.FullLocalPathAndFilename);
 				// IOException and UnauthorizedAccessException are caught separately, so local disk
 				// problems get their own log entries, distinct from download failures.
-				return Result.Fail<IOException>("Error while saving file content to local drive");
+				return Result.Failure<IOException>("Error while saving file content to local drive");
 			}
 			catch (UnauthorizedAccessException unauthorisedAccess)
 			{
 				_logger.Error(unauthorisedAccess,
 					"Error while saving file content to local drive, it would appear that the file is locked or the user doesn't have access to it. File was {File}",
 					fileInformation.FullLocalPathAndFilename);
-				return Result.Fail<UnauthenticatedResult>("Error while saving file content to local drive, it would appear that the file is locked or the user doesn't have access to it.");
+				return Result.Failure<UnauthenticatedResult>("Error while saving file content to local drive, it would appear that the file is locked or the user doesn't have access to it.");
 			}
 			catch (Exception ex)
 			{
 				_logger.Error(ex, "Error downloading file and saving it's content async.");
-				return Result.Fail("There was an error downloading the file. Please try again, if this issue continues please inform support");
+				return Result.Failure("There was an error downloading the file. Please try again, if this issue continues please inform support");
 			}
 		}
 	}

@@ -337,7 +337,7 @@ namespace CalroLia.Services
                     "Save operation failed due to the user not having an active lock for {File} and we couldn't workout who the last editor was or if another version of the file has been uploaded. Aborting monitoring of the file for changes, have informed user.",
                     fileInformation.FileName);
 
-                return Result.Fail("Invalid Lock");
+                return Result.Failure("Invalid Lock");
             }
             
             // A non-null last-editor record is treated as an edit by someone else since this
@@ -351,7 +351,7 @@ namespace CalroLia.Services
                     "Save operation failed due to the user not having an active lock for {File} and another user has edited it since they last did. Aborting monitoring of the file for changes, have informed user.",
                     fileInformation.FileName);
 
-                return Result.Fail("Expired Lock");
+                return Result.Failure("Expired Lock");
             }
 
             // Reached only when lastEditorDetailsResult.Value is null, so reading EditedDateTime
@@ -367,7 +367,7 @@ namespace CalroLia.Services
                 Log.Warning(
                     "Save operation failed due to the user not having an active lock for {File} and another user has uploaded a change to it since the user last edited it. Aborting monitoring of the file for changes, have informed user.",
                     fileInformation.FileName);
-                return Result.Fail("Expired Lock");
+                return Result.Failure("Expired Lock");
             }
 
             var requestLockResult = await _requestProcessor.ProcessAsync<CommandResult>(
@@ -384,10 +384,10 @@ namespace CalroLia.Services
                     "Save operation failed due not being able to automatically get a lock for {File}. Aborting monitoring of the file for changes, have informed user. Reason for automatic lock failure: {FailureReason}",
                     fileInformation.FileName, requestLockResult.FailureReason);
 
-                return Result.Fail("Expired Lock");
+                return Result.Failure("Expired Lock");
             }
 
-            return Result.Ok();
+            return Result.Success();
         }
 
         private void CreateAndShowSaveLocalCopyForm(GeneralMessageTitle titleToDisplay, GeneralMessage messageToDisplay, FileInformation fileInformation)
@@ -471,12 +471,12 @@ namespace CalroLia.Services
                 var fileDatabaseIdResult = DatabaseId.Create(fileInformation.FileId);
                 if (fileDatabaseIdResult.IsFailure)
                 {
-                    return Result.Fail<bool>(fileDatabaseIdResult.Error);
+                    return Result.Failure<bool>(fileDatabaseIdResult.Error);
                 }
                 
                 // This stays a failure if the file is neither a document nor a template, which
                 // makes the caller show the general error.
-                var lockDetailsResult = Result.Fail<CurrentLockDetailsDto>("Blank result");
+                var lockDetailsResult = Result.Failure<CurrentLockDetailsDto>("Blank result");
                 if (fileInformation.IsADocument)
                 {
                     lockDetailsResult = await _galsaLiaOnlineService.GetDocumentLockDetailsAsync(fileDatabaseIdResult.Value.Value);
@@ -488,16 +488,16 @@ namespace CalroLia.Services
 
                 if (lockDetailsResult.IsFailure)
                 {
-                    return Result.Fail<bool>(lockDetailsResult.Error);
+                    return Result.Failure<bool>(lockDetailsResult.Error);
                 }
 
-                return Result.Ok<bool>(lockDetailsResult.Value.Locked);
+                return Result.Success<bool>(lockDetailsResult.Value.Locked);
 
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error in IsFileCurrentlyLocked");
-                return Result.Fail<bool>("Error");
+                return Result.Failure<bool>("Error");
             }
         }
 

@@ -104,7 +104,7 @@ namespace CalroLia.Services
                 catch (Exception exception)
                 {
                     logger.Error(exception, "Commit call to Files API failed");
-                    return Result.Fail("Commit call to Files API failed");
+                    return Result.Failure("Commit call to Files API failed");
                 }
 
                 var copyResult = await CopyFileFromTemporaryToPermanentStorage(firmId, 
@@ -128,7 +128,7 @@ namespace CalroLia.Services
                 // This uses the base logger, so the DatabaseId, FileType and FlowIdentifier
                 // context from the upload is not attached here.
                 _logger.Error(exception, "An error occurred whilst uploading the file {File}", filename);
-                return Result.Fail("Upload failed");
+                return Result.Failure("Upload failed");
             }
             finally
             {
@@ -233,17 +233,17 @@ namespace CalroLia.Services
                 var result = await _httpClient.SendAsync(request);
                 if (!result.IsSuccessStatusCode)
                 {
-                    return Result.Fail($"Got non-success response {result.StatusCode}");
+                    return Result.Failure($"Got non-success response {result.StatusCode}");
                 }
 
                 // Progress is reported only for chunks the service accepted.
                 progressed(chunkNumber, totalChunks);
-                return Result.Ok();
+                return Result.Success();
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Failed to transfer chunk {ChunkNumber}", chunkNumber);
-                return Result.Fail("Failed to transfer file chunk");
+                return Result.Failure("Failed to transfer file chunk");
             }
         }
 
@@ -273,8 +273,8 @@ namespace CalroLia.Services
             commitCopyResponse.Content = new StringContent(JsonConvert.SerializeObject(commitCopyRequest), Encoding.UTF8, "application/json");
             var commitCopyResult = await _httpClient.SendAsync(commitCopyResponse);
             return commitCopyResult.IsSuccessStatusCode 
-                ? Result.Ok() 
-                : Result.Fail($"Got non-success response {commitCopyResult.StatusCode}");
+                ? Result.Success() 
+                : Result.Failure($"Got non-success response {commitCopyResult.StatusCode}");
         }
     }
 }

@@ -228,13 +228,13 @@ namespace CalroLia.Services
                 var response = await PostAsJsonAsync($"documents/{documentId}/requestunlock", null);
                 response.EnsureSuccessStatusCode();
 
-                return Result.Ok(await GetDeserialisedResult<bool>(response));
+                return Result.Success(await GetDeserialisedResult<bool>(response));
             }
             catch (Exception e)
             {
                 _logger.ForContext("DocumentId", documentId)
                     .Error(e, "Failed to unlock document for user.");
-                return Result.Fail<bool>(e.Message);
+                return Result.Failure<bool>(e.Message);
             }
         }
 
@@ -253,13 +253,13 @@ namespace CalroLia.Services
                 var response = await PostAsJsonAsync($"templates/{templateId}/requestunlock", null);
                 response.EnsureSuccessStatusCode();
 
-                return Result.Ok(await GetDeserialisedResult<bool>(response));
+                return Result.Success(await GetDeserialisedResult<bool>(response));
             }
             catch (Exception e)
             {
                 _logger.ForContext("TemplateId", templateId)
                     .Error(e, "Failed to unlock template for user.");
-                return Result.Fail<bool>(e.Message);
+                return Result.Failure<bool>(e.Message);
             }
         }
 
@@ -455,14 +455,14 @@ namespace CalroLia.Services
                 var response = await PostAsync("documents/recorduploadsuccess/" + documentId, null);
                 response.EnsureSuccessStatusCode();
 
-                return Result.Ok();
+                return Result.Success();
             }
             catch (Exception ex)
             {
                 // The file type and id are logged as structured properties so document and
                 // template failures can be told apart in the logs.
                 _logger.Error(ex, "Failed to record upload success for {FileType} {DatabaseId}.", "document", documentId);
-                return Result.Fail("Failed to record upload success");
+                return Result.Failure("Failed to record upload success");
             }
         }
 
@@ -481,12 +481,12 @@ namespace CalroLia.Services
                 var response = await PostAsync("templates/recorduploadsuccess/" + templateId, null);
                 response.EnsureSuccessStatusCode();
 
-                return Result.Ok();
+                return Result.Success();
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Failed to record upload success for {FileType} {DatabaseId}.", "template", templateId);
-                return Result.Fail("Failed to record upload success");
+                return Result.Failure("Failed to record upload success");
             }
         }
 
@@ -580,12 +580,12 @@ namespace CalroLia.Services
                 _logger.Error(hre, "HTTP Request Exception when storing document profile in GalsaLia.");
                 // On an HTTP error the caller gets the raw server response as the failure message,
                 // which lets validation errors from the create endpoint reach the user.
-                return Result.Fail<DatabaseId>(responseContent ?? "Failed to store document profile in GalsaLia");
+                return Result.Failure<DatabaseId>(responseContent ?? "Failed to store document profile in GalsaLia");
             }
             catch (Exception e)
             {
                 _logger.Error(e, "Failed to store document profile in GalsaLia.");
-                return Result.Fail<DatabaseId>("Failed to store document profile in GalsaLia");
+                return Result.Failure<DatabaseId>("Failed to store document profile in GalsaLia");
             }
         }
 
@@ -635,12 +635,12 @@ namespace CalroLia.Services
             catch (HttpRequestException hre)
             {
                 _logger.Error(hre, "HTTP Request Exception when storing document profile in GalsaLia.");
-                return Result.Fail<DatabaseId>(responseContent ?? "Failed to store document profile in GalsaLia");
+                return Result.Failure<DatabaseId>(responseContent ?? "Failed to store document profile in GalsaLia");
             }
             catch (Exception e)
             {
                 _logger.Error(e, "Failed to store document profile in GalsaLia.");
-                return Result.Fail<DatabaseId>("Failed to store document profile in GalsaLia");
+                return Result.Failure<DatabaseId>("Failed to store document profile in GalsaLia");
             }
         }
 
@@ -706,15 +706,15 @@ namespace CalroLia.Services
                 var result = await GetDeserialisedResult<CurrentLockDetailsDto>(response);
 
                 return result == null
-                    ? Result.Fail<CurrentLockDetailsDto>("Empty lock details returned")
-                    : Result.Ok(result);
+                    ? Result.Failure<CurrentLockDetailsDto>("Empty lock details returned")
+                    : Result.Success(result);
             }
             catch (Exception e)
             {
                 _logger.ForContext("DocumentId", documentId)
                     .Error(e, "Failed to get lock details for requested document.");
 
-                return Result.Fail<CurrentLockDetailsDto>("Failed to get lock details");
+                return Result.Failure<CurrentLockDetailsDto>("Failed to get lock details");
             }
         }
 
@@ -735,15 +735,15 @@ namespace CalroLia.Services
                 var result = await GetDeserialisedResult<CurrentLockDetailsDto>(response);
 
                 return result == null
-                    ? Result.Fail<CurrentLockDetailsDto>("Empty lock details returned")
-                    : Result.Ok(result);
+                    ? Result.Failure<CurrentLockDetailsDto>("Empty lock details returned")
+                    : Result.Success(result);
             }
             catch (Exception e)
             {
                 _logger.ForContext("TemplateId", templateId)
                     .Error(e, "Failed to get lock details for requested template.");
 
-                return Result.Fail<CurrentLockDetailsDto>("Failed to get lock details");
+                return Result.Failure<CurrentLockDetailsDto>("Failed to get lock details");
             }
         }
 
@@ -769,14 +769,14 @@ namespace CalroLia.Services
                 var result = await GetDeserialisedResult<FileAuditRecord>(response);
 
                 return result == null
-                    ? Result.Fail<FileAuditRecord>("Empty last upload details returned")
-                    : Result.Ok(result);
+                    ? Result.Failure<FileAuditRecord>("Empty last upload details returned")
+                    : Result.Success(result);
             }
             catch (Exception e)
             {
                 Log.Error(e, "Failed to get last upload audit for {TemplateId}", templateId);
 
-                return Result.Fail<FileAuditRecord>("Failed to get last upload audit");
+                return Result.Failure<FileAuditRecord>("Failed to get last upload audit");
             }
         }
 
@@ -798,14 +798,14 @@ namespace CalroLia.Services
                 var result = await GetDeserialisedResult<FileAuditRecord>(response);
 
                 return result == null
-                    ? Result.Fail<FileAuditRecord>("Empty last upload details returned")
-                    : Result.Ok(result);
+                    ? Result.Failure<FileAuditRecord>("Empty last upload details returned")
+                    : Result.Success(result);
             }
             catch (Exception e)
             {
                 Log.Error(e, "Failed to get last upload audit for {DocumentId}", documentId);
 
-                return Result.Fail<FileAuditRecord>("Failed to get last upload audit");
+                return Result.Failure<FileAuditRecord>("Failed to get last upload audit");
             }
         }
 
@@ -831,14 +831,14 @@ namespace CalroLia.Services
                 var result = await GetDeserialisedResult<LastEditor>(response);
 
                 return result == null
-                    ? Result.Fail<LastEditor>("Empty editor details returned")
-                    : Result.Ok(result);
+                    ? Result.Failure<LastEditor>("Empty editor details returned")
+                    : Result.Success(result);
             }
             catch (Exception e)
             {
                 _logger.Error(e, "Failed to get last editor audit for {TemplateId}", templateId);
 
-                return Result.Fail<LastEditor>("Failed to get last editor audit");
+                return Result.Failure<LastEditor>("Failed to get last editor audit");
             }
         }
 
@@ -860,14 +860,14 @@ namespace CalroLia.Services
                 var result = await GetDeserialisedResult<LastEditor>(response);
 
                 return result == null
-                    ? Result.Fail<LastEditor>("Empty editor details returned")
-                    : Result.Ok(result);
+                    ? Result.Failure<LastEditor>("Empty editor details returned")
+                    : Result.Success(result);
             }
             catch (Exception e)
             {
                 _logger.Error(e, "Failed to get last editor audit for {TocumentId}", documentId);
 
-                return Result.Fail<LastEditor>("Failed to get last editor audit");
+                return Result.Failure<LastEditor>("Failed to get last editor audit");
             }
         }
 
@@ -911,7 +911,7 @@ namespace CalroLia.Services
                 // than an exception, so the catch below only handles transport and parsing errors.
                 if (!response.IsSuccessStatusCode)
                 {
-                    return Result.Fail<Firm>($"Error getting firm, got {response.StatusCode}");
+                    return Result.Failure<Firm>($"Error getting firm, got {response.StatusCode}");
                 }
 
                 var result = await GetDeserialisedResult<Firm>(response).ConfigureAwait(false);
@@ -920,15 +920,15 @@ namespace CalroLia.Services
                 // Firm still counts as a failure.
                 if (result == null || result.Id == 0)
                 {
-                    return Result.Fail<Firm>("Error getting firm id, got invalid response");
+                    return Result.Failure<Firm>("Error getting firm id, got invalid response");
                 }
 
-                return Result.Ok(result);
+                return Result.Success(result);
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error getting firm id");
-                return Result.Fail<Firm>("Error getting firm id");
+                return Result.Failure<Firm>("Error getting firm id");
             }
         }
     }

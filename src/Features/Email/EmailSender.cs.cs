@@ -45,7 +45,7 @@ namespace CalroLia.Features.Email
             catch (System.Exception exception)
             {
                 Log.Error(exception, "Unable to prepare draft email.");
-                return Result.Fail("Unable to prepare draft email.");
+                return Result.Failure("Unable to prepare draft email.");
             }
             finally
             {
@@ -84,7 +84,7 @@ namespace CalroLia.Features.Email
             // The subject is escaped for the URI; null becomes empty, and an absent recipient
             // leaves "mailto:?subject=...".
             Process.Start($"mailto:{(to.HasValue ? (string)to.Value : string.Empty)}?subject={Uri.EscapeDataString(subject ?? string.Empty)}&body={body.ToUriString()}");
-            return Result.Ok();
+            return Result.Success();
         }
 
         private static Result DraftOutlookEmail(Application app, Maybe<EmailAddress> to, string subject, TextBuilder content, FileInfo[] attachments)
@@ -97,7 +97,7 @@ namespace CalroLia.Features.Email
                 mail = app.CreateItem(OlItemType.olMailItem) as MailItem;
                 if (mail == null)
                 {
-                    return Result.Fail("Unable to create mail item in Outlook");
+                    return Result.Failure("Unable to create mail item in Outlook");
                 }
 
                 mail.To = to.HasValue ? (string)to.Value : string.Empty;
@@ -121,12 +121,12 @@ namespace CalroLia.Features.Email
                 // the content.
                 mail.HTMLBody = $"{content.ToHtmlString()}{mail.HTMLBody}";
 
-                return Result.Ok();
+                return Result.Success();
             }
             catch (System.Exception exception)
             {
                 Log.Error(exception, "Error creating mail item");
-                return Result.Fail("Error creating mail item");
+                return Result.Failure("Error creating mail item");
             }
             finally
             {

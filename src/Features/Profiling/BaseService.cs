@@ -49,7 +49,7 @@ namespace CalroLia.Features.Profiling
             {
                 Log.Debug("Added items to cache with key {Key}, expires {Expiration} local time. Service Hash {HashCode}", key, cacheItemPolicy.ToLocalTime(), GetHashCode());
             }
-            return Result.Ok<T>(value);
+            return Result.Success<T>(value);
         }
 
         /// <summary>
@@ -64,15 +64,15 @@ namespace CalroLia.Features.Profiling
                 if (cachedItem == null)
                 {
                     Log.Debug("No cached items with key {Key}. Service Hash {HashCode}", key, GetHashCode());
-                    return Result.Fail<T>("Unable to find any cached items");
+                    return Result.Failure<T>("Unable to find any cached items");
                 }
                 Log.Debug("Successfully returned items from cache with key {Key}. Service Hash {HashCode}", key, GetHashCode());
-                return Result.Ok(cachedItem.Value as T);
+                return Result.Success(cachedItem.Value as T);
             }
             catch (Exception e)
             {
                 Log.Error(e, "Error attempting to retrieve cached items from cache key {Key}.Service Hash {HashCode}", key, GetHashCode());
-                return Result.Fail<T>("Error finding cached items");
+                return Result.Failure<T>("Error finding cached items");
             }
         }
     }

@@ -37,7 +37,7 @@ namespace CalroLia.Features.Profiling
             Log.Debug("Retrieving client records, checking cache: {NotBustCache}", !options.BustCache);
             var cachedItems = !options.BustCache ?
                 GetFromCache<Client[]>(AllClientsCacheKey) :
-                Result.Fail<Client[]>("Cache busting enabled");
+                Result.Failure<Client[]>("Cache busting enabled");
             
             // An empty Maybe from the server becomes a failure, and then nothing is cached, so the
             // next call tries the server again.
@@ -45,9 +45,9 @@ namespace CalroLia.Features.Profiling
             {
                 return await GetClients()
                     .ToResult("Failed to get clients from server")
-                    .OnSuccess(clients => SortAscendingByName(clients))
-                    .OnSuccess(clients => AddToCache(clients, AllClientsCacheKey)
-                        .OnFailure(failure => Log.Error(failure)))
+                    .Bind(clients => SortAscendingByName(clients))
+                    .Bind(clients => AddToCache(clients, AllClientsCacheKey)
+                        .TapError(failure => Log.Error(failure)))
                     .ConfigureAwait(false);   
             }
 
@@ -63,7 +63,7 @@ namespace CalroLia.Features.Profiling
 
         private static Result<Client[]> SortAscendingByName(IEnumerable<Client> clients)
         {
-            return Result.Ok(clients.OrderBy(client => client.Name).ToArray());
+            return Result.Success(clients.OrderBy(client => client.Name).ToArray());
         }
     }
 }

@@ -31,7 +31,7 @@ namespace CalroLia.Features.Profiling
         {
             var cachedItems = !options.BustCache ?
                 GetFromCache<DocumentStatus[]>(AllDocumentStatusesCacheKey) :
-                Result.Fail<DocumentStatus[]>("Cache busting enabled");
+                Result.Failure<DocumentStatus[]>("Cache busting enabled");
             
             if (cachedItems.IsFailure)
             {
@@ -39,8 +39,8 @@ namespace CalroLia.Features.Profiling
                 // overwritten by a later successful fetch.
                 return await GetFromServer()
                     .ToResult("Failed to get document statuses from server")
-                    .OnSuccess(documentStatuses => AddToCache(documentStatuses, AllDocumentStatusesCacheKey)
-                        .OnFailure(failure => Log.Error(failure)));  
+                    .Bind(documentStatuses => AddToCache(documentStatuses, AllDocumentStatusesCacheKey)
+                        .TapError(failure => Log.Error(failure)));  
             }
 
             return cachedItems;

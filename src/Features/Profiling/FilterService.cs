@@ -34,16 +34,16 @@ namespace CalroLia.Features.Profiling
         {
             var cachedItems = !options.BustCache ?
                 GetFromCache<Filter[]>(AllDocumentFiltersCacheKey) :
-                Result.Fail<Filter[]>("Cache busting enabled");
+                Result.Failure<Filter[]>("Cache busting enabled");
             
             // Null entries are stripped before caching, so cached arrays never hold nulls.
             if (cachedItems.IsFailure)
             {
                 return await GetAllForDocumentsFromServer()
                     .ToResult("Failed to get document filters from server")
-                    .OnSuccess(filters => RemoveEmptyValues(filters))
-                    .OnSuccess(filters => AddToCache(filters, AllDocumentFiltersCacheKey)
-                        .OnFailure(failure => Log.Error(failure)));  
+                    .Bind(filters => RemoveEmptyValues(filters))
+                    .Bind(filters => AddToCache(filters, AllDocumentFiltersCacheKey)
+                        .TapError(failure => Log.Error(failure)));  
             }
 
             return cachedItems;
@@ -53,15 +53,15 @@ namespace CalroLia.Features.Profiling
         {
             var cachedItems = !options.BustCache ?
                 GetFromCache<Filter[]>(AllTemplateFiltersCacheKey) :
-                Result.Fail<Filter[]>("Cache busting enabled");
+                Result.Failure<Filter[]>("Cache busting enabled");
             
             if (cachedItems.IsFailure)
             {
                 return await GetAllForTemplatesFromServer()
                     .ToResult("Failed to template get filters from server")
-                    .OnSuccess(filters => RemoveEmptyValues(filters))
-                    .OnSuccess(filters => AddToCache(filters, AllTemplateFiltersCacheKey)
-                        .OnFailure(failure => Log.Error(failure)));  
+                    .Bind(filters => RemoveEmptyValues(filters))
+                    .Bind(filters => AddToCache(filters, AllTemplateFiltersCacheKey)
+                        .TapError(failure => Log.Error(failure)));  
             }
 
             return cachedItems;
@@ -76,15 +76,15 @@ namespace CalroLia.Features.Profiling
             var cacheKey = GetTeamFilterCacheKey(AllDocumentFiltersForTeamCacheKey, team);
             var cachedItems = !bustCache
                 ? GetFromCache<Filter[]>(cacheKey)
-                : Result.Fail<Filter[]>("Cache busting enabled");
+                : Result.Failure<Filter[]>("Cache busting enabled");
             
             if (cachedItems.IsFailure)
             {
                 return await GetForTeamFromServer(team)
                     .ToResult("Failed to get document filters for team from server")
-                    .OnSuccess(filters => RemoveEmptyValues(filters))
-                    .OnSuccess(filters => AddToCache(filters, cacheKey)
-                        .OnFailure(failure => Log.Error(failure)));  
+                    .Bind(filters => RemoveEmptyValues(filters))
+                    .Bind(filters => AddToCache(filters, cacheKey)
+                        .TapError(failure => Log.Error(failure)));  
             }
 
             return cachedItems;
@@ -103,7 +103,7 @@ namespace CalroLia.Features.Profiling
         /// </summary>
         private static Result<Filter[]> RemoveEmptyValues(Filter[] filters)
         {
-            return Result.Ok(filters.Where(x => x != null).ToArray());
+            return Result.Success(filters.Where(x => x != null).ToArray());
         }
 
         private async Task<Maybe<Filter[]>> GetAllForDocumentsFromServer()

@@ -33,9 +33,9 @@ namespace CalroLia.Models.ProfileModels
         {
             // Name and code are unwrapped with Value, so an empty Maybe throws rather than failing
             // the Result.
-            if (id > 0) return Result.Ok(new Client(id, name.Value, code.Value)); // wrapping response in Result monad.
+            if (id > 0) return Result.Success(new Client(id, name.Value, code.Value)); // wrapping response in Result monad.
 
-            return Result.Fail<Client>("Id can not be less than or equal to zero");
+            return Result.Failure<Client>("Id can not be less than or equal to zero");
         }
 
         public override string ToString()

@@ -40,9 +40,9 @@ namespace CalroLia.Models.ProfileModels
         {
             // Name and shortName are unwrapped with Value, so an empty Maybe throws here instead
             // of returning a failed Result.
-            if (id > 0) return Result.Ok(new DocumentStatus(id, name.Value, shortName.Value,isDefault)); // wrapping response in Result monad.
+            if (id > 0) return Result.Success(new DocumentStatus(id, name.Value, shortName.Value,isDefault)); // wrapping response in Result monad.
 
-            return Result.Fail<DocumentStatus>("Id can not be less than or equal to zero");
+            return Result.Failure<DocumentStatus>("Id can not be less than or equal to zero");
         }
 
         public override string ToString()

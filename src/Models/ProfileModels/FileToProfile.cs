@@ -19,7 +19,7 @@ namespace CalroLia.Models.ProfileModels
             // Trimming runs before the empty check, so whitespace-only input fails with the empty
             // message; a path ending in either slash is rejected as a folder-like path.
             return fileNameAndPath.ToResult("Filename and path can not be empty")
-                .OnSuccess(fileName => fileName.Trim())
+                .Map(fileName => fileName.Trim())
                 .Ensure(fileName => fileName != string.Empty, "Filename and path can not be empty")
                 .Ensure(fileName => !fileName.EndsWith("/"), "Filename and path can not end with a forward slash")
                 .Ensure(fileName => !fileName.EndsWith("\\"), "Filename and path can not end with a back slash")

@@ -30,7 +30,7 @@ namespace CalroLia.Models.ProfileModels
             Maybe<string> maybeName = Maybe<string>.From(filename);
 
             return maybeName.ToResult("Filename can not be null")
-                .OnSuccess(name => name.Trim())
+                .Map(name => name.Trim())
                 .Ensure(name => name != string.Empty, "Filename can not be empty")
                 .Ensure(name => Path.GetFileName(name) != string.Empty, "Filename can not be empty")
                 .Ensure(name => Path.HasExtension(name), "Filename must have an extension")

@@ -33,9 +33,9 @@ namespace CalroLia.Models.ProfileModels
         public static Result<Filter> Create(int id, Maybe<string> name, int? parentId)
         {
             // No check is made that parentId refers to an existing filter or differs from id.
-            if (id > 0) return Result.Ok(new Filter(id, name.Value, parentId)); // wrapping response in Result monad.
+            if (id > 0) return Result.Success(new Filter(id, name.Value, parentId)); // wrapping response in Result monad.
 
-            return Result.Fail<Filter>("Id can not be less than or equal to zero");
+            return Result.Failure<Filter>("Id can not be less than or equal to zero");
         }
 
         public override string ToString()

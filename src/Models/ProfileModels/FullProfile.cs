@@ -43,7 +43,7 @@ namespace CalroLia.Models.ProfileModels
             Description description, Maybe<Client> client, Maybe<Filter> filter, Maybe<Team> team, 
             Maybe<DocumentStatus> status)
         {
-            return Result.Ok(new FullProfile(fileToProfile, filename, description.Value, 
+            return Result.Success(new FullProfile(fileToProfile, filename, description.Value, 
                 client, filter, team, true, false, status)); // wrapping response in Result monad.
         }
 
@@ -55,7 +55,7 @@ namespace CalroLia.Models.ProfileModels
             Description description, Maybe<Client> client, Maybe<Filter> filter, 
             Maybe<Team> team, bool hasMergeFields)
         {
-            return Result.Ok(new FullProfile(fileToProfile, filename, description.Value, 
+            return Result.Success(new FullProfile(fileToProfile, filename, description.Value, 
                 client, filter, team, false, hasMergeFields,null)); // wrapping response in Result monad.
         }
     }

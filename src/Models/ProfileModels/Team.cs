@@ -25,10 +25,10 @@ namespace CalroLia.Models.ProfileModels
         {
             if (id <= 0)
             {
-                return Result.Fail<Team>("Id can not be less than or equal to zero");
+                return Result.Failure<Team>("Id can not be less than or equal to zero");
             }
 
-            return Result.Ok(new Team(id, name.Value));
+            return Result.Success(new Team(id, name.Value));
         }
 
         public override string ToString()

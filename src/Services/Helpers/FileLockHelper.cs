@@ -1,0 +1,9 @@
+namespace CalroLia.Services.Helpers
+{
+    /// <summary>
+    /// Shared by the process runners; they call nothing on it yet.
+    /// </summary>
+    public class FileLockHelper
+    {
+    }
+}
