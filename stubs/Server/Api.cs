@@ -55,28 +55,10 @@ public static class Http
     }
 }
 
-public sealed class CreateRequest
-{
-    public string? Name { get; set; }
-    public string? Description { get; set; }
-    public long Size { get; set; }
-    public int[]? ClientIds { get; set; }
-    public int[]? TeamIds { get; set; }
-    public int[]? FilterIds { get; set; }
-    public int? DocumentStatusId { get; set; }
-    public int? FileStatusId { get; set; }
-    public bool HasMergeFields { get; set; }
-}
+public sealed record CreateRequest(string? Name, string? Description, long Size, int[]? ClientIds, int[]? TeamIds,
+    int[]? FilterIds, int? DocumentStatusId, int? FileStatusId, bool HasMergeFields);
 
-public sealed class CopyRequest
-{
-    public int FirmId { get; set; }
-    public int? ClientId { get; set; }
-    public int? DocumentId { get; set; }
-    public int? TemplateId { get; set; }
-    public string? FileName { get; set; }
-    public string? Sha1 { get; set; }
-}
+public sealed record CopyRequest(int FirmId, int? ClientId, int? DocumentId, int? TemplateId, string? FileName, string? Sha1);
 
 public static class Api
 {
@@ -84,6 +66,11 @@ public static class Api
     {
         var seed = store.Seed;
         IResult NotFound(string kind, int id) => Results.Text($"No {kind} {id}", statusCode: 404);
+        IResult On(string kind, int id, Func<Item, IResult> f)
+        {
+            if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
+            lock (store.Gate) return f(i);
+        }
 
         // ---- lists ----
         app.MapGet("/contacts", () => seed.Clients.Select(c => new { c.Id, c.Name, c.Code }));
@@ -105,25 +92,13 @@ public static class Api
 
             // ---- locks ----
             app.MapGet($"/{kind}/{{id:int}}/lockedbyme", (int id, HttpContext ctx) =>
-            {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) return Results.Json(i.LockActive(DateTime.UtcNow) && i.LockHolder == Http.UserOf(ctx).Id);
-            });
+                On(kind, id, i => Results.Json(i.LockActive(DateTime.UtcNow) && i.LockHolder == Http.UserOf(ctx).Id)));
             app.MapGet($"/{kind}/{{id:int}}/lockdetails", (int id) =>
-            {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) return Results.Json(store.LockDetails(i));
-            });
+                On(kind, id, i => Results.Json(store.LockDetails(i))));
             app.MapPost($"/{kind}/{{id:int}}/requestlock", (int id, HttpContext ctx) =>
-            {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) return Results.Json(store.RequestLock(i, Http.UserOf(ctx), "requestlock"));
-            });
+                On(kind, id, i => Results.Json(store.RequestLock(i, Http.UserOf(ctx), "requestlock"))));
             app.MapPost($"/{kind}/{{id:int}}/requestunlock", (int id, HttpContext ctx) =>
-            {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) return Results.Json(store.RequestUnlock(i, Http.UserOf(ctx)));
-            });
+                On(kind, id, i => Results.Json(store.RequestUnlock(i, Http.UserOf(ctx)))));
             app.MapGet($"/{kind}/suggestFileListRefresh", () =>
             {
                 lock (store.Gate) store.RefreshSuggestions[kind]++;
@@ -132,15 +107,9 @@ public static class Api
 
             // ---- history ----
             app.MapGet($"/api/audits/{kind}/{{id:int}}/getlast/upload", (int id) =>
-            {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) return store.LastUpload(i) is { } a ? Results.Json(a) : Http.Null;
-            });
+                On(kind, id, i => store.LastUpload(i) is { } a ? Results.Json(a) : Http.Null));
             app.MapGet($"/edit/{one}/{{id:int}}/lasteditordetails", (int id, HttpContext ctx) =>
-            {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) return store.LastEditor(i, Http.UserOf(ctx)) is { } e ? Results.Json(e) : Http.Null;
-            });
+                On(kind, id, i => store.LastEditor(i, Http.UserOf(ctx)) is { } e ? Results.Json(e) : Http.Null));
 
             // ---- new files ----
             app.MapPost($"/{kind}/create", async (HttpContext ctx) =>
@@ -162,12 +131,11 @@ public static class Api
                 var dto = new { i.Id, Name = i.FileName };
                 return kind == "documents" ? Results.Json(new[] { dto }) : Results.Json(dto);
             });
-            app.MapPost($"/{kind}/recorduploadsuccess/{{id:int}}", (int id, HttpContext ctx) =>
+            app.MapPost($"/{kind}/recorduploadsuccess/{{id:int}}", (int id, HttpContext ctx) => On(kind, id, i =>
             {
-                if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-                lock (store.Gate) i.UploadSuccesses.Add(new Audit("UploadSuccess", Http.UserOf(ctx).Id, DateTime.UtcNow));
+                i.UploadSuccesses.Add(new Audit("UploadSuccess", Http.UserOf(ctx).Id, DateTime.UtcNow));
                 return Results.Ok();
-            });
+            }));
         }
 
         string? Invalid(CreateRequest r, string kind)
@@ -186,13 +154,11 @@ public static class Api
         IResult Information(string kind, string? idText)
         {
             if (!int.TryParse(idText, out var id)) return Results.Text("Missing or bad id", statusCode: 400);
-            if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-            lock (store.Gate)
-                return Results.Json(new
-                {
-                    FileId = i.Id, i.FileName, i.Size, i.Description, i.Sha1, i.CreatedDate, i.UpdatedDate,
-                    ClientId = i.IsDocument ? i.ClientId ?? -1 : -1,
-                });
+            return On(kind, id, i => Results.Json(new
+            {
+                FileId = i.Id, i.FileName, i.Size, i.Description, i.Sha1, i.CreatedDate, i.UpdatedDate,
+                ClientId = i.IsDocument ? i.ClientId ?? -1 : -1,
+            }));
         }
         app.MapGet("/Management/GetDocumentInformation", (HttpContext ctx) => Information("documents", ctx.Request.Query["documentId"]));
         app.MapGet("/Management/GetTemplateInformation", (HttpContext ctx) => Information("templates", ctx.Request.Query["templateId"]));
@@ -209,8 +175,7 @@ public static class Api
             catch (Exception) { return Results.Text("jsonData must be {\"FileTypeId\":1|2,\"FileId\":N}", statusCode: 400); }
             if (type is not (1 or 2)) return Results.Text("FileTypeId must be 1 (template) or 2 (document)", statusCode: 400);
             var kind = type == 1 ? "templates" : "documents";
-            if (store.Find(kind, id) is not { } i) return NotFound(kind, id);
-            lock (store.Gate) return Results.Bytes(i.Content, "application/octet-stream", i.FileName);
+            return On(kind, id, i => Results.Bytes(i.Content, "application/octet-stream", i.FileName));
         });
 
         app.MapPost("/api/files/chunks", async (HttpContext ctx) =>

@@ -33,7 +33,9 @@ foreach (var forbidden in new[] { seedDir, guard.Parent == null ? seedDir : guar
 var store = new Store(seedDir, workDir);
 var hub = new AppHub();
 builder.Services.AddSingleton(store);
+builder.Host.ConfigureHostOptions(o => o.ShutdownTimeout = TimeSpan.FromSeconds(3));
 var app = builder.Build();
+app.Lifetime.ApplicationStopping.Register(hub.ReleaseAll);
 
 Console.WriteLine("GalsaLia Online server stand-in");
 Console.WriteLine($"  seed:    {seedDir}");
@@ -69,7 +71,9 @@ app.Use(async (ctx, next) =>
     }
     finally
     {
-        var target = path + ctx.Request.QueryString.Value;
+        var query = string.Join("&", ctx.Request.Query.Where(q => q.Key is not ("connectionToken" or "connectionData" or "clientProtocol"))
+            .Select(q => q.Key + "=" + q.Value));
+        var target = path + (query.Length > 0 ? "?" + query : "");
         if (target.Length > 140) target = target[..137] + "...";
         Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {ctx.Request.Method,-4} {target} -> {ctx.Response.StatusCode} {sw.ElapsedMilliseconds}ms {who}");
     }
@@ -111,51 +115,26 @@ foreach (var kind in new[] { "documents", "templates" })
     if (kind == "documents")
         web.MapPost("/documents/{id:int}/email", (int id, HttpContext ctx) => GiveAndSend(kind, id, ctx, "EmailDocumentRequest"));
 
-    web.MapPost($"/{kind}/{{id:int}}/takelock", (int id, HttpContext ctx) =>
+    web.MapPost($"/{kind}/{{id:int}}/takelock", (int id, HttpContext ctx) => On(kind, id, item =>
     {
-        var item = store.Find(kind, id);
-        if (item == null) return Results.Text($"No {kind} {id}", statusCode: 404);
         if (WebUser(ctx) is not { } user) return Results.Text("Give the user as ?user=LOGIN", statusCode: 400);
-        lock (store.Gate)
-        {
-            store.GiveLock(item, user, "takelock", Duration(ctx));
-            return Results.Json(store.LockDetails(item));
-        }
-    });
-    web.MapPost($"/{kind}/{{id:int}}/removelock", (int id) =>
+        store.GiveLock(item, user, "takelock", Duration(ctx));
+        return Results.Json(store.LockDetails(item));
+    }));
+    web.MapPost($"/{kind}/{{id:int}}/removelock", (int id) => On(kind, id, item =>
     {
-        var item = store.Find(kind, id);
-        if (item == null) return Results.Text($"No {kind} {id}", statusCode: 404);
-        lock (store.Gate)
-        {
-            var had = store.UserById(item.LockHolder)?.Login;
-            item.LockHolder = null;
-            return Results.Json(new { Removed = had != null, From = had });
-        }
-    });
-    web.MapPost($"/{kind}/{{id:int}}/expirelock", (int id) =>
+        var had = store.UserById(item.LockHolder)?.Login;
+        item.LockHolder = null;
+        return Results.Json(new { Removed = had != null, From = had });
+    }));
+    web.MapPost($"/{kind}/{{id:int}}/expirelock", (int id) => On(kind, id, item =>
     {
-        var item = store.Find(kind, id);
-        if (item == null) return Results.Text($"No {kind} {id}", statusCode: 404);
-        lock (store.Gate)
-        {
-            if (item.LockHolder == null) return Results.Text("Nobody holds a lock on it", statusCode: 409);
-            item.LockExpiresAt = DateTime.UtcNow.AddSeconds(-1);
-            return Results.Json(store.LockDetails(item));
-        }
-    });
-    web.MapGet($"/{kind}/{{id:int}}", (int id) =>
-    {
-        var item = store.Find(kind, id);
-        if (item == null) return Results.Text($"No {kind} {id}", statusCode: 404);
-        lock (store.Gate) return Results.Json(store.Describe(item));
-    });
-    web.MapGet($"/{kind}/{{id:int}}/content", (int id) =>
-    {
-        var item = store.Find(kind, id);
-        if (item == null) return Results.Text($"No {kind} {id}", statusCode: 404);
-        lock (store.Gate) return Results.Bytes(item.Content, "application/octet-stream", item.FileName);
-    });
+        if (item.LockHolder == null) return Results.Text("Nobody holds a lock on it", statusCode: 409);
+        item.LockExpiresAt = DateTime.UtcNow.AddSeconds(-1);
+        return Results.Json(store.LockDetails(item));
+    }));
+    web.MapGet($"/{kind}/{{id:int}}", (int id) => On(kind, id, item => Results.Json(store.Describe(item))));
+    web.MapGet($"/{kind}/{{id:int}}/content", (int id) => On(kind, id, item => Results.Bytes(item.Content, "application/octet-stream", item.FileName)));
 }
 
 web.MapGet("/state", () =>
@@ -195,6 +174,12 @@ web.MapPost("/flags/{track}", async (string track, HttpContext ctx) =>
 });
 
 app.Run();
+
+IResult On(string kind, int id, Func<Item, IResult> f)
+{
+    if (store.Find(kind, id) is not { } item) return Results.Text($"No {kind} {id}", statusCode: 404);
+    lock (store.Gate) return f(item);
+}
 
 User? WebUser(HttpContext ctx) =>
     ctx.Request.Query["user"].ToString() is { Length: > 0 } login ? store.UserFor(login) : null;

@@ -25,6 +25,7 @@ public sealed class AppHub
     public static readonly TimeSpan PollHold = TimeSpan.FromSeconds(20), DropAfter = TimeSpan.FromSeconds(60);
     private readonly ConcurrentDictionary<string, HubConn> _conns = new();
     private readonly Timer _sweeper;
+    private volatile bool _stopping;
 
     public AppHub() => _sweeper = new Timer(_ => Sweep(), null, 5000, 5000);
 
@@ -43,6 +44,13 @@ public sealed class AppHub
                 n++;
             }
         return n;
+    }
+
+    /// <summary>On shutdown: answer every held poll at once so the clients move on to reconnecting.</summary>
+    public void ReleaseAll()
+    {
+        _stopping = true;
+        foreach (var c in _conns.Values) lock (c) c.Waiter?.TrySetResult(false);
     }
 
     private void Sweep()
@@ -179,6 +187,7 @@ public sealed class AppHub
         if (CheckRequest(ctx) is { } bad) return bad;
         var c = Lookup(ctx, Http.UserOf(ctx), out var err);
         if (c == null) return err!;
+        if (_stopping) return Results.Text("The server is shutting down", statusCode: 503);
         TaskCompletionSource<bool> tcs;
         lock (c)
         {

@@ -24,18 +24,8 @@ public sealed record ClientRec(int Id, string Name, string? Code, string? EmailA
 public sealed record FilterRec(int Id, string Name, int? ParentId);
 public sealed record StatusRec(int Id, string Name, string ShortName, bool IsDefault);
 
-public sealed class FileSeed
-{
-    public int Id { get; set; }
-    public string FileName { get; set; } = "";
-    public string? Description { get; set; }
-    public int? ClientId { get; set; }
-    public int[] TeamIds { get; set; } = [];
-    public int[] FilterIds { get; set; } = [];
-    public int? StatusId { get; set; }
-    public bool HasMergeFields { get; set; }
-    public DateTime? CreatedDate { get; set; }
-}
+public sealed record FileSeed(int Id, string FileName, string? Description, int? ClientId, int[]? TeamIds, int[]? FilterIds,
+    int? StatusId, bool HasMergeFields, DateTime? CreatedDate);
 
 public sealed class SeedData
 {
@@ -131,7 +121,7 @@ public sealed class Store
                 Items[(kind, s.Id)] = new Item
                 {
                     Kind = kind, Id = s.Id, FileName = s.FileName, Description = s.Description,
-                    ClientId = kind == "documents" ? s.ClientId : null, TeamIds = s.TeamIds, FilterIds = s.FilterIds,
+                    ClientId = kind == "documents" ? s.ClientId : null, TeamIds = s.TeamIds ?? [], FilterIds = s.FilterIds ?? [],
                     StatusId = s.StatusId, HasMergeFields = s.HasMergeFields, Content = content, Size = content.Length,
                     CreatedDate = created, UpdatedDate = created, LockDuration = DefaultLock,
                 };

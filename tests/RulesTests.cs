@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CalroLia.Commands;
+using CalroLia.Features.Requests;
+using CalroLia.Helpers;
+using CalroLia.Models;
+using CalroLia.Models.ProfileModels;
+using CalroLia.Models.ValueObjects;
+using Serilog.Events;
+using Xunit;
+
+namespace CalroLia.Tests
+{
+    /// <summary>
+    /// The rules that the edit, email and profiling jobs rest on.
+    /// </summary>
+    public class RulesTests
+    {
+        public RulesTests()
+        {
+            TestProgram.Start();
+        }
+
+        [Fact]
+        public void BackupsGoBesideTheFileAndOnlyTheNewestAreKept()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(TestProgram.Root, "backup-rule")).FullName;
+            var file = Path.Combine(folder, "Report.docx");
+            File.WriteAllText(file, "v1");
+            var processor = IoC.Resolve<IRequestProcessor>();
+
+            for (var i = 0; i < 7; i++)
+            {
+                var result = processor.Process(new MakeBackUpCopyOfFileCommand(FileToBackup.Create(file).Value));
+                Assert.True(result.Succeeded);
+                Thread.Sleep(5);
+            }
+
+            var backups = Directory.GetFiles(Path.Combine(folder, "backups")).OrderBy(name => name).ToArray();
+            Assert.Equal(5, backups.Length);
+            Assert.All(backups, backup => Assert.Matches(@"Report\d+\.docx$", backup));
+            Assert.Equal("v1", File.ReadAllText(backups.Last()));
+        }
+
+        [Fact]
+        public void LocalFileNeedsARootedExistingFileWithAnExtension()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(TestProgram.Root, "local-file-rule")).FullName;
+            var tagged = Path.Combine(folder, "Report_t_12_t_.docx");
+            File.WriteAllText(tagged, "text");
+            File.WriteAllText(Path.Combine(folder, "NoExtension"), "text");
+
+            Assert.Equal("Filename must have an extension", LocalFile.Create(Path.Combine(folder, "NoExtension")).Error);
+            Assert.Equal("Path must contain a root", LocalFile.Create("relative.docx").Error);
+            Assert.Equal("File must exist", LocalFile.Create(Path.Combine(folder, "Missing.docx")).Error);
+
+            var localFile = LocalFile.Create(tagged).Value;
+            Assert.Equal("Report.docx", localFile.DisplayName);
+            Assert.Equal(4, localFile.Size);
+        }
+
+        [Fact]
+        public void FilenameRefusesWindowsInvalidCharactersAndKeepsOnlyTheName()
+        {
+            Assert.StartsWith("Filename contains invalid values", Filename.Create("Re|port.docx").Error);
+            Assert.Equal("Filename must have an extension", Filename.Create("Report").Error);
+            Assert.Equal("Filename can not be empty", Filename.Create("   ").Error);
+            Assert.Equal("Report.docx", Filename.Create(" folder/Report.docx ").Value.Value);
+        }
+
+        [Fact]
+        public void LongLocalPathsAreCutKeepingTheIdentifierAndExtension()
+        {
+            var folder = new string('f', 200) + "/";
+            var name = new string('n', 100) + ".docx";
+
+            var path = FileNameHelper.GetFullLocalPathAndFilename(folder, name, "_2");
+
+            Assert.Equal(259, path.Length);
+            Assert.EndsWith("n_2.docx", path);
+            Assert.Equal("dir/Report_2.docx", FileNameHelper.GetFullLocalPathAndFilename("dir/", "Report.docx", "_2"));
+        }
+
+        [Fact]
+        public void EmailAddressesAreChecked()
+        {
+            Assert.Equal("Email can not be empty", EmailAddress.Create(" ").FailureReason);
+            Assert.Equal("Email is invalid", EmailAddress.Create("accounts.acme.test").FailureReason);
+            Assert.Equal("accounts@acme.co.uk", (string)EmailAddress.Create("accounts@acme.co.uk").Value);
+        }
+
+        [Fact]
+        public void LogLevelsAcceptShortAndPrefixedNamesAndFallBackToInformation()
+        {
+            Assert.Equal(LogEventLevel.Warning, LogLevelHelper.GetClosestLogEventLevelMatch("WARN"));
+            Assert.Equal(LogEventLevel.Error, LogLevelHelper.GetClosestLogEventLevelMatch("LogEventLevel.Error"));
+            Assert.Equal(LogEventLevel.Information, LogLevelHelper.GetClosestLogEventLevelMatch("loud"));
+        }
+    }
+}
