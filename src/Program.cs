@@ -53,6 +53,7 @@ namespace CalroLia
         private static ProfileController _profileController;
         private static IPickupPathMonitor _pickupPathMonitor;
         private static IRequestProcessor _requestProcessor;
+        private static SynchronizationContext _messageLoopContext;
         
         /// <summary>
         /// Named mutex, taken with initial ownership when the class is first used. Processes that
@@ -107,6 +108,7 @@ namespace CalroLia
 
             // Kept in a static field so the session end handlers can stop it.
             UploadProgressForm = IoC.Resolve<UploadProgressForm>();
+            _messageLoopContext = SynchronizationContext.Current;
             UploadProgressForm.Start();
             
             _pickupPathMonitor.Start();
@@ -463,6 +465,19 @@ namespace CalroLia
         }
 
         private static void DisplayMessageToUser(object sender, ProcessMessagingEventArgs processMessagingEventArgs)
+        {
+            // Messages come from background threads too, so once the message loop runs the balloon
+            // is shown on its thread.
+            if (_messageLoopContext != null && SynchronizationContext.Current != _messageLoopContext)
+            {
+                _messageLoopContext.Post(state => ShowBalloonTip(processMessagingEventArgs), null);
+                return;
+            }
+
+            ShowBalloonTip(processMessagingEventArgs);
+        }
+
+        private static void ShowBalloonTip(ProcessMessagingEventArgs processMessagingEventArgs)
         {
             // Requires NotifyIcon to be non-null. The operating system applies its own display
             // time to the balloon, whatever timeout is passed.

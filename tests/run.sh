@@ -23,11 +23,14 @@ for _ in $(seq 60); do
     sleep 0.5
 done
 
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# The runner is copied beside the tests, so the program's start-up folder (the pickup folder's
+# parent) is inside the build output.
+cp -r "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/." tests/bin/Debug/net48/
+runner=xunit.console.exe
 cd tests/bin/Debug/net48
 export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then
-    mono "$runner" CalroLia.Tests.dll
+    timeout 1200 mono "$runner" CalroLia.Tests.dll
 else
-    xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" CalroLia.Tests.dll
+    timeout 1200 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" CalroLia.Tests.dll
 fi

@@ -44,9 +44,13 @@ namespace CalroLia.Features.Profiling
         private DialogResult StartProfiling(LocalFile fileToProfile)
         {
             // The flag is only set inside the new thread, so two quick enqueues can both pass the
-            // check in the event handler. This second check makes one of those threads return
-            // early.
-            if (_currentlyProfiling) return DialogResult.None;
+            // check in the event handler. This second check makes one of those threads add its
+            // file to the open session and return early.
+            if (_currentlyProfiling)
+            {
+                AddToProfilingSession(fileToProfile);
+                return DialogResult.None;
+            }
             try
             {
                 _currentlyProfiling = true;

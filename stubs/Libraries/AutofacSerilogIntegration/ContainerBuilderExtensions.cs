@@ -11,7 +11,7 @@ namespace AutofacSerilogIntegration
         /// </summary>
         public static void RegisterLogger(this ContainerBuilder builder)
         {
-            builder.Register(c => Log.Logger).As<ILogger>();
+            builder.Register(c => Log.Logger).As<ILogger>().ExternallyOwned();
         }
     }
 }
