@@ -24,7 +24,7 @@ namespace CalroLia.Tests
         private static FileMonitor StartEditing(string kind, int id, int fileType)
         {
             Assert.True(TestProgram.Post($"webapp/{kind}/{id}/edit?user=alice").IsSuccessStatusCode);
-            IoC.Resolve<MessageProcessor>().Process(id, fileType).Wait();
+            TestProgram.Run(() => IoC.Resolve<MessageProcessor>().Process(id, fileType));
             return Program.FileMonitors.Single(monitor => monitor.FileInformation.FileId == id && monitor.FileInformation.FileTypeId == fileType);
         }
 
@@ -51,7 +51,7 @@ namespace CalroLia.Tests
             Assert.Single(Directory.GetFiles(copies));
             Assert.Equal("alice", (string)TestProgram.Get("webapp/documents/101")["UploadAudits"].Last()["User"]);
 
-            monitor.Stop(true).Wait();
+            TestProgram.Run(() => monitor.Stop(true));
 
             Assert.DoesNotContain(monitor, Program.FileMonitors);
             Assert.Equal(JTokenType.Null, TestProgram.Get("webapp/documents/101")["Lock"].Type);
@@ -72,7 +72,21 @@ namespace CalroLia.Tests
             Assert.Contains(IoC.Resolve<ContextMenus>().Create().Items.OfType<ToolStripMenuItem>(), item => item.Text == "Template.dotx"
                 && item.DropDownItems.OfType<ToolStripItem>().Select(sub => sub.Text).SequenceEqual(new[] { "Edit", "Request Unlock", "Open Backups folder" }));
 
-            monitor.Stop(true).Wait();
+            TestProgram.Run(() => monitor.Stop(true));
+        }
+
+        [Fact]
+        public void AnEditRequestForAFileTheServiceDoesNotKnowStopsAndTellsTheUser()
+        {
+            var messages = new System.Collections.Generic.List<string>();
+            var processor = IoC.Resolve<MessageProcessor>();
+            processor.DisplayMessageToUser += (sender, args) => messages.Add(args.Message);
+
+            TestProgram.Run(() => processor.Process(999, FileTypeIds.Document));
+
+            Assert.DoesNotContain(Program.FileMonitors, monitor => monitor.FileInformation.FileId == 999);
+            Assert.Contains("Error while getting file information", messages);
+            Assert.False(Directory.Exists(Path.Combine(Program.Path, "999")));
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace CalroLia.Tests
         {
             var hub = IoC.Resolve<AppHubConnection>();
             object received = null;
-            hub.BuildNewConnection().Wait();
+            TestProgram.Run(() => hub.BuildNewConnection());
             hub.NewConnectionStarting += (sender, args) => hub.RegisterEventHandler("EmailDocumentRequest", request => received = request);
             Assert.True(hub.Start());
 
@@ -30,7 +30,7 @@ namespace CalroLia.Tests
             Assert.Equal("102", received.ToString());
             Assert.Equal("alice", (string)TestProgram.Get("webapp/documents/102")["Lock"]["Holder"]);
 
-            var result = IoC.Resolve<IRequestProcessor>().ProcessAsync<Result>(new EmailFileCommand(102, FileTypeIds.Document)).Result;
+            var result = TestProgram.Run(() => IoC.Resolve<IRequestProcessor>().ProcessAsync<Result>(new EmailFileCommand(102, FileTypeIds.Document)));
 
             Assert.True(result.IsSuccess, result.IsFailure ? result.Error : null);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Program.Path, "102", "Invoice.xlsx")));

@@ -19,7 +19,7 @@ namespace CalroLia.Tests
         public void AFileDroppedInThePickupFolderIsProfiledAndUploadedAsANewDocument()
         {
             IoC.Resolve<ProfileController>();
-            Assert.True(IoC.Resolve<IPickupPathMonitor>().Start().Result);
+            Assert.True(TestProgram.Run(() => IoC.Resolve<IPickupPathMonitor>().Start()));
             var pickupFolder = new DirectoryInfo(UsersPickupPath.Value).FullName;
             File.WriteAllText(Path.Combine(pickupFolder, "Minutes.docx"), "Minutes of the board meeting.");
 
@@ -34,9 +34,9 @@ namespace CalroLia.Tests
                 form.Controls.OfType<Button>().Single(button => button.Text == "Save").PerformClick();
             }));
 
-            Assert.True(TestProgram.WaitFor(() => TestProgram.Get("webapp/state")["CreatedDocuments"].Any()));
-            var id = (int)TestProgram.Get("webapp/state")["CreatedDocuments"].Last();
-            var document = TestProgram.Get($"webapp/documents/{id}");
+            Newtonsoft.Json.Linq.JToken document = null;
+            Assert.True(TestProgram.WaitFor(() => TestProgram.Get("webapp/state")["CreatedDocuments"].Any()
+                && (document = TestProgram.Get($"webapp/documents/{TestProgram.Get("webapp/state")["CreatedDocuments"].Last()}"))["UploadSuccesses"].Any()));
             Assert.Equal("Board minutes.docx", (string)document["Name"]);
             Assert.Equal(1, (int)document["ClientId"]);
             Assert.Equal("Minutes of the board meeting.", (string)document["ContentText"]);

@@ -45,6 +45,19 @@ namespace CalroLia.Tests
         }
 
         [Fact]
+        public void ClientsComeSortedByNameAndTeamFiltersAreTheTeamsOwn()
+        {
+            var clients = TestProgram.Run(() => IoC.Resolve<Features.Profiling.ClientService>().GetAll()).Value;
+            var teams = TestProgram.Run(() => IoC.Resolve<Features.Profiling.TeamService>().GetAll()).Value;
+            var employmentFilters = TestProgram.Run(() => IoC.Resolve<Features.Profiling.FilterService>().GetAllForTeam(teams.Single(team => team.Name == "Employment"))).Value;
+
+            Assert.Equal(clients.Select(client => client.Name).OrderBy(name => name), clients.Select(client => client.Name));
+            Assert.Equal("Acme Ltd [ACM]", clients.First().ToString());
+            Assert.Equal(new[] { "Commercial", "Employment" }, teams.Select(team => team.Name));
+            Assert.Equal(new[] { "Discrimination", "Discrimination+", "Incapacity" }, employmentFilters.Select(filter => filter.Name));
+        }
+
+        [Fact]
         public void LocalFileNeedsARootedExistingFileWithAnExtension()
         {
             var folder = Directory.CreateDirectory(Path.Combine(TestProgram.Root, "local-file-rule")).FullName;

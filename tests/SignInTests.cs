@@ -35,7 +35,20 @@ namespace CalroLia.Tests
                 Assert.False(form.Waiting);
             }
 
-            IoC.Resolve<IAuthenticate>().AuthenticateUser("alice", "secret").Wait();
+            TestProgram.Run(() => IoC.Resolve<IAuthenticate>().AuthenticateUser("alice", "secret"));
+        }
+
+        [Fact]
+        public void AnExpiredIdentityTokenSignsTheUserOutAndAnUnreadableOneIsNotCountedAsExpired()
+        {
+            var authenticator = new IdentityAuthenticator(Serilog.Log.Logger, new BusinessFitness.Identity.DesktopClientCore.AuthClient("", "", "", "", true));
+            string Token(long expires) => "eyJhbGciOiJub25lIn0." + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+                "{\"sub\":\"alice\",\"exp\":" + expires + "}")).TrimEnd('=') + ".";
+
+            Assert.False(authenticator.IsJwtTokenExpired(Token(System.DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds())));
+            Assert.True(authenticator.IsJwtTokenExpired(Token(System.DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeSeconds())));
+            Assert.False(authenticator.IsJwtTokenExpired("not a token"));
+            Assert.False(authenticator.IsUserAuthenticated());
         }
     }
 }

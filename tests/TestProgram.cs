@@ -40,7 +40,7 @@ namespace CalroLia.Tests
             Program.DesktopPath = Path.Combine(Root, "Desktop");
             Program.NotifyIcon = new NotifyIcon();
             Directory.CreateDirectory(Program.Path);
-            Assert.True(IoC.Resolve<IAuthenticate>().AuthenticateUser("alice", "secret").Result);
+            Assert.True(Run(() => IoC.Resolve<IAuthenticate>().AuthenticateUser("alice", "secret")));
         }
 
         public static JToken Get(string path)
@@ -51,6 +51,20 @@ namespace CalroLia.Tests
         public static HttpResponseMessage Post(string path, string json = "{}")
         {
             return Http.PostAsync(new Uri(Server, path), new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+        }
+
+        /// <summary>
+        /// Runs the program's asynchronous code off the test thread, as Program does, so that no
+        /// continuation waits for a window's message loop on the blocked test thread.
+        /// </summary>
+        public static T Run<T>(Func<System.Threading.Tasks.Task<T>> work)
+        {
+            return System.Threading.Tasks.Task.Run(work).Result;
+        }
+
+        public static void Run(Func<System.Threading.Tasks.Task> work)
+        {
+            System.Threading.Tasks.Task.Run(work).Wait();
         }
 
         /// <summary>
