@@ -42,7 +42,7 @@ namespace CalroLia.Tests
             // The session's files come in either order; the minutes become a document, the agenda a template.
             void SaveCurrentFile() => form.Invoke(new MethodInvoker(() =>
             {
-                var template = form.Controls.OfType<LinkLabel>().Single().Text == "Agenda.dotx";
+                var template = form.Controls.OfType<LinkLabel>().Single().Text.StartsWith("Agenda");
                 form.Controls.OfType<TextBox>().First().Text = template ? "Board agenda.dotx" : "Board minutes.docx";
                 form.Controls.OfType<RadioButton>().Single(radio => radio.Text == "Template").Checked = template;
                 if (!template) clients.SelectedIndex = 1;
