@@ -12,5 +12,8 @@ export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then
     mono CalroLia.exe
 else
-    xvfb-run -a -s "-screen 0 1280x1024x24" mono CalroLia.exe
+    # A tray from Debian's packages holds the icon on the virtual display.
+    command -v trayer >/dev/null || DEBIAN_FRONTEND=noninteractive apt-get install -y -qq trayer
+    xvfb-run -a -s "-screen 0 1280x1024x24" bash -c \
+        'trayer --edge top --align right --widthtype request --height 32 & exec mono CalroLia.exe'
 fi
