@@ -120,7 +120,7 @@ namespace CalroLia.Services
             }
 
             var downloadResult = await _fileManagerService.DownloadAndSaveAsync(fileInformation,
-                progress => DisplayMessage($"Downloaded {progress.BytesDownloaded / 1024:N0} KB of {fileInformation.FileName}", "Downloading"));
+                progress => DisplayMessage($"Downloaded {progress.BytesDownloaded:N0} bytes of {fileInformation.FileName}", "Downloading"));
             if (downloadResult.IsFailure)
             {
                 DisplayMessage(downloadResult.Error, "Error");
