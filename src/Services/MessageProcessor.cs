@@ -74,7 +74,8 @@ namespace CalroLia.Services
             processRunner.DisplayMessageToUser += PassOnMessage;
             processRunner.ProcessExited += async (sender, args) =>
             {
-                if (Program.RemoteFeatureFlags.UnlockOnFileClose)
+                // A monitor that has already stopped decided then whether to keep the lock.
+                if (Program.RemoteFeatureFlags.UnlockOnFileClose && Program.FileMonitors.Contains(fileMonitor))
                 {
                     await fileMonitor.Stop(true);
                 }
