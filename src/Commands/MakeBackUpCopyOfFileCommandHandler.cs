@@ -78,8 +78,11 @@ namespace CalroLia.Commands
 
                 var currentFilenameWithoutExtension = Path.GetFileNameWithoutExtension(nameOfFileToBackup);
                 // The identifier is cut off the end of the backup name to rebuild the prefix
-                // shared by every backup of this file, then a wildcard matches any stamp.
+                // shared by every backup of this file, then a wildcard matches any stamp. Only
+                // names as long as this backup's are kept, so backups of a file whose name starts
+                // with this one's are left alone.
                 var matchingFiles = Directory.GetFiles(currentFolder, currentFilenameWithoutExtension.Substring(0, currentFilenameWithoutExtension.Length - identifier.Length) + "*" + Path.GetExtension(nameOfFileToBackup)).ToList()
+                    .Where(d => Path.GetFileNameWithoutExtension(d).Length == currentFilenameWithoutExtension.Length)
                     .OrderBy(d => d);
                 var numberOfFiles = matchingFiles.Count();
                 // With a keep count of zero or less, every match is deleted, including the new

@@ -49,8 +49,8 @@ namespace CalroLia.Services
 
 				if (!_authenticator.IsUserAuthenticated())
 				{
-					// This call is not awaited, so the request below may be sent with a token from
-					// before authentication completes.
+					// Authenticate is synchronous: it returns only once the token is checked or the
+					// sign-in has finished, so the token read below follows it.
 					_authenticator.Authenticate();
 				}
 
@@ -90,7 +90,7 @@ namespace CalroLia.Services
 
 				// ResponseHeadersRead lets the body be streamed to disk instead of buffered in
 				// memory, which large files need.
-				var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+				using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
 				response.EnsureSuccessStatusCode();
 
 				using (var contentStream = await response.Content.ReadAsStreamAsync())

@@ -392,7 +392,7 @@ namespace CalroLia.Services
 
         private void CreateAndShowSaveLocalCopyForm(GeneralMessageTitle titleToDisplay, GeneralMessage messageToDisplay, FileInformation fileInformation)
         {
-            var saveToDiskDialog = new SaveFileLocallyMessageToUser
+            using var saveToDiskDialog = new SaveFileLocallyMessageToUser
             {
                 MessageToDisplay = messageToDisplay,
                 TitleToDisplay = titleToDisplay,
@@ -401,7 +401,7 @@ namespace CalroLia.Services
 
             // A hidden, topmost owner form makes the dialog appear above other windows even though
             // this helper may have no visible window.
-            var form = new Form
+            using var form = new Form
             {
                 TopMost = true,
                 WindowState = FormWindowState.Minimized
@@ -525,11 +525,13 @@ namespace CalroLia.Services
 
                 // Copies are named with the original name, then the tick count, then the
                 // extension. Sorting by name is chronological only while the tick counts have the
-                // same number of digits, which holds for current dates. The wildcard can also
-                // match copies of other files whose names start with this one.
+                // same number of digits, which holds for current dates. Only names with that many
+                // digits after this file's name are kept, so copies of other files whose names
+                // start with this one are left alone.
                 var copiesOfFiles = Directory.GetFiles(copiesFolder,
                         Path.GetFileNameWithoutExtension(fullLocalPathAndFilename) + "*" +
                         Path.GetExtension(fullLocalPathAndFilename))
+                    .Where(copy => Path.GetFileNameWithoutExtension(copy).Length == Path.GetFileNameWithoutExtension(fullLocalPathAndFilename).Length + DateTime.Now.Ticks.ToString().Length)
                     .OrderBy(d => d).ToList();
 
                 if (copiesOfFiles.Count <= copiesToKeepPerFile)

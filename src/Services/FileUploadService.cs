@@ -73,7 +73,7 @@ namespace CalroLia.Services
                     flowIdentifier, 
                     authToken,
                     fileType,
-                    (chunkNumber, totalChunks) => { inProgressItem.Progress += chunkProgress / totalChunks; }).ToArray()));
+                    (chunkNumber, totalChunks) => { lock (inProgressItem) inProgressItem.Progress += chunkProgress / totalChunks; }).ToArray()));
                 // Progress reaches 65 even when a chunk failed, and the failure is returned just
                 // below.
                 inProgressItem.Progress = 65;
@@ -175,9 +175,14 @@ namespace CalroLia.Services
                     ? contentLength - offset
                     : uploadChunkSize;
                 var buffer = new byte[chunkSize];
-                // A single Read can return fewer bytes than requested; the count is not checked,
-                // so the buffer may hold trailing zeros.
-                fileStream.Read(buffer, 0, buffer.Length);
+                // A single Read can return fewer bytes than requested, so it is read until the
+                // chunk is full or the stream ends.
+                var read = 0;
+                int count;
+                while (read < buffer.Length && (count = fileStream.Read(buffer, read, buffer.Length - read)) > 0)
+                {
+                    read += count;
+                }
                 yield return UploadChunkTask(
                     ++chunkNumber, 
                     chunkTotal,

@@ -552,8 +552,8 @@ namespace CalroLia.Services
                 FileStatusId = null
             };
 
-            // Starts as an empty string so the HTTP error branch has a value even when the request
-            // fails before any body is read.
+            // Stays empty when the request fails before any body is read, and the HTTP error
+            // branch then falls back to its own message.
             var responseContent = string.Empty;
 
             try
@@ -580,7 +580,7 @@ namespace CalroLia.Services
                 _logger.Error(hre, "HTTP Request Exception when storing document profile in GalsaLia.");
                 // On an HTTP error the caller gets the raw server response as the failure message,
                 // which lets validation errors from the create endpoint reach the user.
-                return Result.Failure<DatabaseId>(responseContent ?? "Failed to store document profile in GalsaLia");
+                return Result.Failure<DatabaseId>(string.IsNullOrEmpty(responseContent) ? "Failed to store document profile in GalsaLia" : responseContent);
             }
             catch (Exception e)
             {
@@ -635,7 +635,7 @@ namespace CalroLia.Services
             catch (HttpRequestException hre)
             {
                 _logger.Error(hre, "HTTP Request Exception when storing document profile in GalsaLia.");
-                return Result.Failure<DatabaseId>(responseContent ?? "Failed to store document profile in GalsaLia");
+                return Result.Failure<DatabaseId>(string.IsNullOrEmpty(responseContent) ? "Failed to store document profile in GalsaLia" : responseContent);
             }
             catch (Exception e)
             {
@@ -699,9 +699,9 @@ namespace CalroLia.Services
             try
             {
                 var response = await GetAsync($"documents/{documentId}/lockdetails");
+                response.EnsureSuccessStatusCode();
 
-                // There is no status check here, so an error response reaches the deserialiser; a
-                // body that deserialises to null becomes a failed result, and one that cannot be
+                // A body that deserialises to null becomes a failed result, and one that cannot be
                 // parsed throws and is caught below.
                 var result = await GetDeserialisedResult<CurrentLockDetailsDto>(response);
 
@@ -731,6 +731,7 @@ namespace CalroLia.Services
             try
             {
                 var response = await GetAsync($"templates/{templateId}/lockdetails");
+                response.EnsureSuccessStatusCode();
 
                 var result = await GetDeserialisedResult<CurrentLockDetailsDto>(response);
 
