@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CalroLia.Configuration.Providers;
@@ -136,9 +137,6 @@ namespace CalroLia
                 menuItems.Add(goToGalsaLiaItem);
             }
 
-            // This adds the connect or disconnect item a second time, so the same instance is in
-            // the array twice.
-            menuItems.Add(goToGalsaLiaItem);
             separator2 = new ToolStripSeparator();
             menuItems.Add(separator2);
 
@@ -171,6 +169,12 @@ namespace CalroLia
             if (_contextMenuStrip == null)
             {
                 return;
+            }
+
+            // The old items are disposed, not only removed, so their handles and handlers go too.
+            foreach (var item in _contextMenuStrip.Items.OfType<ToolStripItem>().ToArray())
+            {
+                item.Dispose();
             }
 
             _contextMenuStrip.Items.Clear();
@@ -300,7 +304,7 @@ namespace CalroLia
                 return;
             }
             _isAboutLoaded = true;
-            var aboutForm = new About();
+            using var aboutForm = new About();
             aboutForm.ShowDialog();
             _isAboutLoaded = false;
         }

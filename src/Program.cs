@@ -505,7 +505,7 @@ namespace CalroLia
         {
             try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var path = ConfigurationManager.AppSettings["AutoUpdateVersionPath"];
                 var environment = ConfigurationManager.AppSettings["Track"];
                 var flagsJson = await client.GetStringAsync(path);
@@ -527,7 +527,7 @@ namespace CalroLia
         {
             Log.Debug("Stopping file monitors");
 
-            lock (new object())
+            lock (FileMonitors)
             {
                 // Iterates a copy, so changes to FileMonitors while monitors stop do not break the
                 // loop. Each Stop completes before the next starts.
@@ -546,11 +546,17 @@ namespace CalroLia
 
         public static void AddFileMonitor(FileMonitor monitor)
         {
-            FileMonitors.Add(monitor);
+            lock (FileMonitors)
+            {
+                FileMonitors.Add(monitor);
+            }
         }
         public static void RemoveFileMonitor(FileMonitor monitor)
         {
-            FileMonitors.Remove(monitor);
+            lock (FileMonitors)
+            {
+                FileMonitors.Remove(monitor);
+            }
         }
     }
 }

@@ -3,11 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using CalroLia.Commands;
+using CalroLia.Extensions;
 using CalroLia.Features.Requests;
 using CalroLia.Helpers;
 using CalroLia.Models;
 using CalroLia.Models.ProfileModels;
 using CalroLia.Models.ValueObjects;
+using CSharpFunctionalExtensions;
 using Serilog.Events;
 using Xunit;
 
@@ -29,7 +31,10 @@ namespace CalroLia.Tests
             var folder = Directory.CreateDirectory(Path.Combine(TestProgram.Root, "backup-rule")).FullName;
             var file = Path.Combine(folder, "Report.docx");
             File.WriteAllText(file, "v1");
+            var draft = Path.Combine(folder, "Report draft.docx");
+            File.WriteAllText(draft, "draft");
             var processor = IoC.Resolve<IRequestProcessor>();
+            Assert.True(processor.Process(new MakeBackUpCopyOfFileCommand(FileToBackup.Create(draft).Value)).Succeeded);
 
             for (var i = 0; i < 7; i++)
             {
@@ -38,8 +43,9 @@ namespace CalroLia.Tests
                 Thread.Sleep(5);
             }
 
-            var backups = Directory.GetFiles(Path.Combine(folder, "backups")).OrderBy(name => name).ToArray();
+            var backups = Directory.GetFiles(Path.Combine(folder, "backups")).Where(name => !name.Contains("draft")).OrderBy(name => name).ToArray();
             Assert.Equal(5, backups.Length);
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "backups"), "Report draft*"));
             Assert.All(backups, backup => Assert.Matches(@"Report\d+\.docx$", backup));
             Assert.Equal("v1", File.ReadAllText(backups.Last()));
         }
@@ -58,6 +64,20 @@ namespace CalroLia.Tests
         }
 
         [Fact]
+        public void UnnamedTeamsAndClientsAreRefusedAndAnEmptyListStillBinds()
+        {
+            Assert.Equal("Name can not be empty", Team.Create(1, Maybe<string>.None).Error);
+            Assert.Equal("Name can not be empty", Client.Create(1, Maybe<string>.None, "ACM").Error);
+            Assert.Equal("Acme Ltd", Client.Create(1, "Acme Ltd", Maybe<string>.None).Value.ToString());
+
+            using (var comboBox = new System.Windows.Forms.ComboBox())
+            {
+                comboBox.AssignData(new DocumentStatus[0]);
+                Assert.Equal(comboBox.Width, comboBox.DropDownWidth);
+            }
+        }
+
+        [Fact]
         public void LocalFileNeedsARootedExistingFileWithAnExtension()
         {
             var folder = Directory.CreateDirectory(Path.Combine(TestProgram.Root, "local-file-rule")).FullName;
@@ -68,6 +88,8 @@ namespace CalroLia.Tests
             Assert.Equal("Filename must have an extension", LocalFile.Create(Path.Combine(folder, "NoExtension")).Error);
             Assert.Equal("Path must contain a root", LocalFile.Create("relative.docx").Error);
             Assert.Equal("File must exist", LocalFile.Create(Path.Combine(folder, "Missing.docx")).Error);
+            File.WriteAllText(Path.Combine(folder, "Re|port.docx"), "text");
+            Assert.StartsWith("Filename contains invalid values", LocalFile.Create(Path.Combine(folder, "Re|port.docx")).Error);
 
             var localFile = LocalFile.Create(tagged).Value;
             Assert.Equal("Report.docx", localFile.DisplayName);
@@ -102,6 +124,14 @@ namespace CalroLia.Tests
             Assert.Equal("Email can not be empty", EmailAddress.Create(" ").FailureReason);
             Assert.Equal("Email is invalid", EmailAddress.Create("accounts.acme.test").FailureReason);
             Assert.Equal("accounts@acme.co.uk", (string)EmailAddress.Create("accounts@acme.co.uk").Value);
+            Assert.Equal("accounts@mail.acme.legal", (string)EmailAddress.Create("accounts@mail.acme.legal").Value);
+        }
+
+        [Fact]
+        public void ExcelFilesAreKnownByTheirExtension()
+        {
+            Assert.True(new FileInformation { FileName = "Budget.xls" }.IsAnExcelFile);
+            Assert.False(new FileInformation { FileName = "Letter.docx" }.IsAnExcelFile);
         }
 
         [Fact]

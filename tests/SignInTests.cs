@@ -39,6 +39,18 @@ namespace CalroLia.Tests
         }
 
         [Fact]
+        public void ListenersToldOfASignInSeeTheUserSignedIn()
+        {
+            var authenticator = new Auth0Authenticator(Serilog.Log.Logger, IoC.Resolve<BusinessFitness.Login.LoginClient>());
+            var seen = new System.Collections.Generic.List<bool>();
+            authenticator.UserUpdated += (sender, args) => seen.Add(authenticator.IsUserAuthenticated());
+
+            Assert.True(TestProgram.Run(() => authenticator.AuthenticateUser("alice", "secret")));
+
+            Assert.Equal(new[] { true }, seen);
+        }
+
+        [Fact]
         public void AnExpiredIdentityTokenSignsTheUserOutAndAnUnreadableOneIsNotCountedAsExpired()
         {
             var authenticator = new IdentityAuthenticator(Serilog.Log.Logger, new BusinessFitness.Identity.DesktopClientCore.AuthClient("", "", "", "", true));

@@ -45,9 +45,9 @@ namespace CalroLia.Extensions
                     ? comboBox.DropDownWidth
                     : comboBox.Width;
                 // Measured text width plus 20 px of padding; a value measuring 180 px asks for
-                // 200. An empty list makes Max throw.
-                var maxWidth = values.Max(t =>
-                    (int) Math.Round(g.MeasureString(t.ToString(), comboBox.Font).Width) + 20);
+                // 200. An empty list asks for nothing and keeps the box width.
+                var maxWidth = values.Select(t =>
+                    (int) Math.Round(g.MeasureString(t.ToString(), comboBox.Font).Width) + 20).DefaultIfEmpty().Max();
                 comboBox.DropDownWidth = maxWidth <= width ? width : maxWidth;
             }
         }

@@ -76,6 +76,7 @@ namespace CalroLia.Models
 
         private bool HasFileGotAnExcelExtension()
         {
+            const string xls = ".xls";
             const string xlw = ".xlw"; 
             const string xlsx = ".xlsx"; 
             const string xlsm = ".xlsm";
@@ -93,6 +94,7 @@ namespace CalroLia.Models
 
             switch (extension.ToLower())
             {
+                case xls:
                 case xlsx: 
                 case xlsm:
                 case xlsb:

@@ -59,12 +59,12 @@ namespace CalroLia.Models
                 .Ensure(filenameAndPath => FileExists(filenameAndPath),
                     "File must exist")
                 .TapError(failure => Result.Failure<LocalFile>(failure))
-                .Map(Filename.Create)
+                .Bind(Filename.Create)
                 .Finally(filename =>
                 {
                     // Carries a Filename validation failure through as a LocalFile failure.
                     if (!filename.IsSuccess) return Result.Failure<LocalFile>(filename.Error);
-                    return Result.Success(new LocalFile(nameAndPath, filename.Value.Value));
+                    return Result.Success(new LocalFile(nameAndPath, filename.Value));
                 });
         }
 

@@ -50,10 +50,10 @@ namespace CalroLia.Features.Authentication
                 _isLoggedId = false;
                 return false;
             }
-            // Listeners are raised before the flag is set, so during the event IsUserAuthenticated
-            // still reports the previous state.
-            userUpdatedEvt?.Invoke(this, null);
+            // The flag is set before listeners are raised, so during the event IsUserAuthenticated
+            // reports the new state.
             _isLoggedId = true;
+            userUpdatedEvt?.Invoke(this, null);
             return true;
         }
 
@@ -70,7 +70,7 @@ namespace CalroLia.Features.Authentication
                 if (loginSucceeded)
                 {
                     _isLoggedId = true;
-                    // Here the flag is set before raising, unlike in AuthenticateUser.
+                    // Here too the flag is set before raising.
                     UserUpdated?.Invoke(this, null);
                 }
                 else

@@ -33,7 +33,7 @@ namespace CalroLia.Features.Authentication
 
             _loginFormAlreadyLoaded = true;
             // A minimised top-most owner brings the modal dialog in front of other windows.
-            var loginForm = new Form()
+            using var loginForm = new Form()
             {
                 TopMost = true,
                 WindowState = FormWindowState.Minimized

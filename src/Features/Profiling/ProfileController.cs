@@ -44,28 +44,33 @@ namespace CalroLia.Features.Profiling
         private DialogResult StartProfiling(LocalFile fileToProfile)
         {
             // The flag is only set inside the new thread, so two quick enqueues can both pass the
-            // check in the event handler. This second check makes one of those threads add its
-            // file to the open session and return early.
-            if (_currentlyProfiling)
+            // check in the event handler. This second check, taken with the flag under a lock,
+            // makes one of those threads add its file to the open session and return early.
+            lock (_profilingForm)
             {
-                AddToProfilingSession(fileToProfile);
-                return DialogResult.None;
+                if (_currentlyProfiling)
+                {
+                    AddToProfilingSession(fileToProfile);
+                    return DialogResult.None;
+                }
+
+                _currentlyProfiling = true;
             }
             try
             {
-                _currentlyProfiling = true;
                 _profilingForm.AddToSession(fileToProfile);
                 // The minimised TopMost owner form brings the dialog to the front over other
                 // applications. ShowDialog blocks until the user closes it.
                 var dialogResult = _profilingForm.ShowDialog(new Form {TopMost = true, WindowState = FormWindowState.Minimized});
-                // Resetting the flag here lets the next enqueued file open a new dialog. On an
-                // exception it stays true, so later files only go into the existing session.
+                // Resetting the flag here lets the next enqueued file open a new dialog, as it
+                // does after an exception.
                 _currentlyProfiling = false;
                 return dialogResult;
             }
             catch (Exception e)
             {
                 Log.Error(e, "Error in profile form");
+                _currentlyProfiling = false;
                 return DialogResult.None;
             }
         }

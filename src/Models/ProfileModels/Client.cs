@@ -31,9 +31,9 @@ namespace CalroLia.Models.ProfileModels
 
         public static Result<Client> Create(int id, Maybe<string> name, Maybe<string> code)
         {
-            // Name and code are unwrapped with Value, so an empty Maybe throws rather than failing
-            // the Result.
-            if (id > 0) return Result.Success(new Client(id, name.Value, code.Value)); // wrapping response in Result monad.
+            // An empty name fails the Result; an empty code gives a client without one.
+            if (id > 0 && name.HasNoValue) return Result.Failure<Client>("Name can not be empty");
+            if (id > 0) return Result.Success(new Client(id, name.Value, code.GetValueOrDefault())); // wrapping response in Result monad.
 
             return Result.Failure<Client>("Id can not be less than or equal to zero");
         }

@@ -18,14 +18,16 @@ namespace CalroLia.Models.ProfileModels
         public int Id { get; private set; }
         public string Name { get; private set; }
 
-        /// <summary>
-        /// Only the id is checked; an empty Maybe name reaches name.Value unguarded.
-        /// </summary>
         public static Result<Team> Create(int id, Maybe<string> name)
         {
             if (id <= 0)
             {
                 return Result.Failure<Team>("Id can not be less than or equal to zero");
+            }
+
+            if (name.HasNoValue)
+            {
+                return Result.Failure<Team>("Name can not be empty");
             }
 
             return Result.Success(new Team(id, name.Value));

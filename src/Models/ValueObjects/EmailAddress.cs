@@ -20,7 +20,7 @@ namespace CalroLia.Models.ValueObjects
             if (string.IsNullOrWhiteSpace(email))
                 return CommandResult.Failure<EmailAddress>("Email can not be empty");
 
-            if (!Regex.IsMatch(email, @"^([\w\.\-\+]+)@([\w\-]+)((\.(\w){2,3})+)$"))
+            if (!Regex.IsMatch(email, @"^([\w\.\-\+]+)@([\w\-]+)((\.(\w){2,})+)$"))
                 return CommandResult.Failure<EmailAddress>("Email is invalid");
 
             return CommandResult.Success(new EmailAddress(email));
