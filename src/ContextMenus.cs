@@ -122,27 +122,25 @@ namespace CalroLia
             var separator2 = new ToolStripSeparator();
             menuItems.Add(separator2);
 
-            // The same variable is reused for the connect or disconnect item and the About item.
-            // Once the first item is added, the earlier reference is no longer needed.
             if (_isConnectedToServer)
             {
-                goToGalsaLiaItem = new ToolStripMenuItem { Text = @"Disconnect from server" };
-                goToGalsaLiaItem.Click += DisconnectFromServer_Click;
-                menuItems.Add(goToGalsaLiaItem);
+                var disconnectItem = new ToolStripMenuItem { Text = @"Disconnect from server" };
+                disconnectItem.Click += DisconnectFromServer_Click;
+                menuItems.Add(disconnectItem);
             }
             else
             {
-                goToGalsaLiaItem = new ToolStripMenuItem { Text = @"Connect to server" };
-                goToGalsaLiaItem.Click += ConnectToServer_Click;
-                menuItems.Add(goToGalsaLiaItem);
+                var connectItem = new ToolStripMenuItem { Text = @"Connect to server" };
+                connectItem.Click += ConnectToServer_Click;
+                menuItems.Add(connectItem);
             }
 
             separator2 = new ToolStripSeparator();
             menuItems.Add(separator2);
 
-            goToGalsaLiaItem = new ToolStripMenuItem { Text = @"About" };
-            goToGalsaLiaItem.Click += About_Click;
-            menuItems.Add(goToGalsaLiaItem);
+            var aboutItem = new ToolStripMenuItem { Text = @"About" };
+            aboutItem.Click += About_Click;
+            menuItems.Add(aboutItem);
 
             separator2 = new ToolStripSeparator();
             menuItems.Add(separator2);
@@ -202,7 +200,7 @@ namespace CalroLia
             var fileInformation = fileMonitor.FileInformation;
 
             const string pleaseConfirm = "Please confirm";
-            const string resultThereWillBe = "\n\nDo you wish to continue the unlock request?";
+            const string continueQuestion = "\n\nDo you wish to continue the unlock request?";
 
             const string requestingTheUnlockWarning = "Requesting to unlock \"{0}\" will mean that it will no longer " +
                 "be monitored for changes. If you still have it open for editing any further changes saved " +
@@ -213,7 +211,7 @@ namespace CalroLia
                     string.Concat(
                         string.Format(requestingTheUnlockWarning,
                             fileInformation.FileName),
-                        resultThereWillBe), pleaseConfirm,
+                        continueQuestion), pleaseConfirm,
                     MessageBoxButtons.YesNo) == DialogResult.No)
             {
                 return;
@@ -233,14 +231,14 @@ namespace CalroLia
         {
             const string pleaseConfirm = "Please confirm";
 
-            const string requestingTheUnlockWarning =
+            const string disconnectingWarning =
                 "Disconnecting from the server is not recommended as it will prevent any requests to edit a file " +
                 "from succeeding. " +
                 "Are you sure you wish to continue?";
 
             // Cancel keeps the connection. OK stops SignalR, after which the Connected state no
             // longer shows in the menu once the hub reports Disconnected.
-            if (MessageBox.Show(requestingTheUnlockWarning, pleaseConfirm, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
+            if (MessageBox.Show(disconnectingWarning, pleaseConfirm, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
             {
                 return;
             }

@@ -88,16 +88,16 @@ namespace CalroLia.Services
                 try
                 {
                     var commitRequest = new { FileName = filename };
-                    var commitResponse = new HttpRequestMessage(HttpMethod.Post, new Uri(_fileServiceBaseUrl, $"/api/files/{flowIdentifier}/commit"));
+                    var commitRequestMessage = new HttpRequestMessage(HttpMethod.Post, new Uri(_fileServiceBaseUrl, $"/api/files/{flowIdentifier}/commit"));
                     // Clearing the headers leaves only the Accept and Authorization headers set
                     // here on this request.
-                    commitResponse.Headers.Clear();
-                    commitResponse.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                    commitRequestMessage.Headers.Clear();
+                    commitRequestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     // TryAddWithoutValidation passes the token string as given, so it must already
                     // hold any scheme prefix the service expects.
-                    commitResponse.Headers.TryAddWithoutValidation("Authorization", authToken);
-                    commitResponse.Content = new StringContent(JsonConvert.SerializeObject(commitRequest), Encoding.UTF8, "application/json");
-                    var commitResult = await _httpClient.SendAsync(commitResponse);
+                    commitRequestMessage.Headers.TryAddWithoutValidation("Authorization", authToken);
+                    commitRequestMessage.Content = new StringContent(JsonConvert.SerializeObject(commitRequest), Encoding.UTF8, "application/json");
+                    var commitResult = await _httpClient.SendAsync(commitRequestMessage);
                     commitResult.EnsureSuccessStatusCode();
                     inProgressItem.Progress = 80;
                 }
@@ -271,12 +271,12 @@ namespace CalroLia.Services
                 FileName = permanentFileName,
                 Sha1 = sha1
             };
-            var commitCopyResponse = new HttpRequestMessage(HttpMethod.Post, new Uri(_fileServiceBaseUrl, $"/api/files/{flowIdentifier}/copy"));
-            commitCopyResponse.Headers.Clear();
-            commitCopyResponse.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            commitCopyResponse.Headers.TryAddWithoutValidation("Authorization", authToken);
-            commitCopyResponse.Content = new StringContent(JsonConvert.SerializeObject(commitCopyRequest), Encoding.UTF8, "application/json");
-            var commitCopyResult = await _httpClient.SendAsync(commitCopyResponse);
+            var commitCopyRequestMessage = new HttpRequestMessage(HttpMethod.Post, new Uri(_fileServiceBaseUrl, $"/api/files/{flowIdentifier}/copy"));
+            commitCopyRequestMessage.Headers.Clear();
+            commitCopyRequestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            commitCopyRequestMessage.Headers.TryAddWithoutValidation("Authorization", authToken);
+            commitCopyRequestMessage.Content = new StringContent(JsonConvert.SerializeObject(commitCopyRequest), Encoding.UTF8, "application/json");
+            var commitCopyResult = await _httpClient.SendAsync(commitCopyRequestMessage);
             return commitCopyResult.IsSuccessStatusCode 
                 ? Result.Success() 
                 : Result.Failure($"Got non-success response {commitCopyResult.StatusCode}");

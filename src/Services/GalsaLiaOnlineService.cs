@@ -521,7 +521,7 @@ namespace CalroLia.Services
         }
 
         /// <summary>
-        /// The statusIds parameter holds at most one status and is sent as DocumentStatusId;
+        /// The statusId parameter holds at most one status and is sent as DocumentStatusId;
         /// FileStatusId is always sent as null.
         /// </summary>
         public async Task<Result<DatabaseId>> CreateDocument(
@@ -531,7 +531,7 @@ namespace CalroLia.Services
             int[] clientIds,
             int[] teamIds,
             int[] filterIds,
-            int? statusIds)
+            int? statusId)
         {
             if (!_authenticator.IsUserAuthenticated() && !await _authenticator.ReauthenticateUser())
             {
@@ -548,7 +548,7 @@ namespace CalroLia.Services
                 ClientIds = clientIds,
                 TeamIds = teamIds,
                 FilterIds = filterIds,
-                DocumentStatusId = statusIds,
+                DocumentStatusId = statusId,
                 FileStatusId = null
             };
 

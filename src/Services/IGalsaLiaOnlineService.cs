@@ -37,12 +37,12 @@ namespace CalroLia.Services
         Task<CommandResult<EmailAddress>> GetClientEmailAddressAsync(int clientId);
 
         /// <summary>
-        /// statusIds is a single optional int despite its plural name; null leaves the status
-        /// unset. The returned DatabaseId is the new item's id.
+        /// statusId is a single optional int; null leaves the status unset. The returned
+        /// DatabaseId is the new item's id.
         /// </summary>
         Task<Result<DatabaseId>> CreateDocument(string name, string description, long size, int[] clientIds,
             int[] teamIds,
-            int[] filterIds, int? statusIds = null);
+            int[] filterIds, int? statusId = null);
 
         /// <summary>
         /// Templates take no clients, teams or status, only filters and the merge field flag.

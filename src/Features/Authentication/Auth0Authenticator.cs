@@ -13,7 +13,7 @@ namespace CalroLia.Features.Authentication
     {
         private readonly LoginClient _loginClient;
         private readonly ILogger _logger;
-        private bool _isLoggedId;
+        private bool _isLoggedIn;
 
         public event EventHandler UserUpdated;
 
@@ -47,12 +47,12 @@ namespace CalroLia.Features.Authentication
 
             if (!await _loginClient.LoginAsync(username, password).ConfigureAwait(false))
             {
-                _isLoggedId = false;
+                _isLoggedIn = false;
                 return false;
             }
             // The flag is set before listeners are raised, so during the event IsUserAuthenticated
             // reports the new state.
-            _isLoggedId = true;
+            _isLoggedIn = true;
             userUpdatedEvt?.Invoke(this, null);
             return true;
         }
@@ -69,13 +69,13 @@ namespace CalroLia.Features.Authentication
                 var loginSucceeded = await _loginClient.AttemptLoginAsync().ConfigureAwait(false);
                 if (loginSucceeded)
                 {
-                    _isLoggedId = true;
+                    _isLoggedIn = true;
                     // Here too the flag is set before raising.
                     UserUpdated?.Invoke(this, null);
                 }
                 else
                 {
-                    _isLoggedId = false;
+                    _isLoggedIn = false;
                 }
                 return loginSucceeded;
             }
@@ -89,7 +89,7 @@ namespace CalroLia.Features.Authentication
         public void Logout()
         {
             _loginClient.Logout();
-            _isLoggedId = false;
+            _isLoggedIn = false;
             UserUpdated?.Invoke(this, null);
         }
 
@@ -121,7 +121,7 @@ namespace CalroLia.Features.Authentication
 
         public bool IsUserAuthenticated()
         {
-            return _isLoggedId;
+            return _isLoggedIn;
         }
     }
 }

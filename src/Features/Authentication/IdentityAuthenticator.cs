@@ -41,14 +41,14 @@ namespace CalroLia.Features.Authentication
             var tokenTask = Task.Run(() => _authClient.GetTokenAsync());
             tokenTask.Wait();
             var tokenResult = tokenTask.GetAwaiter().GetResult();
-            var isLoggedInEvt = UserUpdated;
+            var userUpdatedEvt = UserUpdated;
 
             // Unlike Authenticate, any successful token counts here, expired or not.
             if (tokenResult.IsSuccess)
             {
-                if (isLoggedInEvt != null)
+                if (userUpdatedEvt != null)
                 {
-                    isLoggedInEvt(this, null);
+                    userUpdatedEvt(this, null);
                 }
 
                 _isLoggedIn = true;
@@ -66,9 +66,9 @@ namespace CalroLia.Features.Authentication
                 return false;
             }
 
-            if (isLoggedInEvt != null)
+            if (userUpdatedEvt != null)
             {
-                isLoggedInEvt(this, null);
+                userUpdatedEvt(this, null);
             }
 
             _isLoggedIn = true;
@@ -80,15 +80,15 @@ namespace CalroLia.Features.Authentication
             var tokenTask = Task.Run(() => _authClient.GetTokenAsync());
             tokenTask.Wait();
             var tokenResult = tokenTask.GetAwaiter().GetResult();
-            var isLoggedInEvt = UserUpdated;
+            var userUpdatedEvt = UserUpdated;
 
             // A token is reused only if it is also unexpired; an unreadable token counts as not
             // expired and is accepted.
             if (tokenResult.IsSuccess && !IsJwtTokenExpired(tokenResult.AccessToken))
             {
-                if (isLoggedInEvt != null)
+                if (userUpdatedEvt != null)
                 {
-                    isLoggedInEvt(this, null);
+                    userUpdatedEvt(this, null);
                 }
 
                 _isLoggedIn = true;
@@ -105,9 +105,9 @@ namespace CalroLia.Features.Authentication
                 return false;
             }
 
-            if (isLoggedInEvt != null)
+            if (userUpdatedEvt != null)
             {
-                isLoggedInEvt(this, null);
+                userUpdatedEvt(this, null);
             }
 
             _isLoggedIn = true;

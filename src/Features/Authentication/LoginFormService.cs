@@ -33,13 +33,13 @@ namespace CalroLia.Features.Authentication
 
             _loginFormAlreadyLoaded = true;
             // A minimised top-most owner brings the modal dialog in front of other windows.
-            using var loginForm = new Form()
+            using var ownerForm = new Form()
             {
                 TopMost = true,
                 WindowState = FormWindowState.Minimized
             };
 
-            var result = _loginForm.ShowDialog(loginForm);
+            var result = _loginForm.ShowDialog(ownerForm);
             // Cleared after the dialog closes so the next call shows it again.
             _loginFormAlreadyLoaded = false;
 

@@ -40,14 +40,14 @@ namespace CalroLia.Features.Profiling
             }
             // Absolute expiry, not sliding: with a TTL of 5, an item added at 10:00 expires at
             // 10:05 however often it is read.
-            var cacheItemPolicy = DateTimeOffset.Now.AddMinutes(_cacheTTLInMinutes);
-            if (!_memoryCache.Add(key, value, cacheItemPolicy))
+            var absoluteExpiration = DateTimeOffset.Now.AddMinutes(_cacheTTLInMinutes);
+            if (!_memoryCache.Add(key, value, absoluteExpiration))
             {
                 Log.Warning("Failed to add value to cache with key {Key}. Service Hash {HashCode}", key, GetHashCode());
             }
             else
             {
-                Log.Debug("Added items to cache with key {Key}, expires {Expiration} local time. Service Hash {HashCode}", key, cacheItemPolicy.ToLocalTime(), GetHashCode());
+                Log.Debug("Added items to cache with key {Key}, expires {Expiration} local time. Service Hash {HashCode}", key, absoluteExpiration.ToLocalTime(), GetHashCode());
             }
             return Result.Success<T>(value);
         }

@@ -142,10 +142,10 @@ namespace CalroLia.Features.SignalR.HubConnections
             ConnectionSlow?.Invoke(this, null);
         }
 
-        private void SignalrConnectionOnStateChanged(StateChange obj)
+        private void SignalrConnectionOnStateChanged(StateChange stateChange)
         {
             ConnectionStateChanged?.Invoke(this,
-                new AppHubConnectionStateChangedEventArgs(obj.NewState, obj.OldState));
+                new AppHubConnectionStateChangedEventArgs(stateChange.NewState, stateChange.OldState));
         }
 
         /// <summary>
