@@ -270,7 +270,7 @@ namespace CalroLia
 
             var clientTask = Task.Run(() => clientService.GetAll());
             clientTask.Wait();
-            var result = clientTask.GetAwaiter().GetResult();
+            clientTask.GetAwaiter().GetResult();
         }
 
         private static void CurrentUserUpdated(object sender, EventArgs e)
@@ -451,7 +451,7 @@ namespace CalroLia
                 return;
             }
             
-            Log.Fatal("Unhandled app domain exception that could not be cast as an exception object: {@ExceptionObjext}", e.ExceptionObject);
+            Log.Fatal("Unhandled app domain exception that could not be cast as an exception object: {@ExceptionObject}", e.ExceptionObject);
         }
 
         private static void OnApplicationUnhandledException(object sender, ThreadExceptionEventArgs e)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading.Tasks;
 using CSharpFunctionalExtensions;
 using CalroLia.Commands.Results;
@@ -84,9 +85,9 @@ namespace CalroLia.Commands
             {
                 // LocalFullPath is treated as the folder, so it is created before the file is
                 // saved into it.
-                if (!System.IO.Directory.Exists(fileInformation.LocalFullPath))
+                if (!Directory.Exists(fileInformation.LocalFullPath))
                 {
-                    System.IO.Directory.CreateDirectory(fileInformation.LocalFullPath);
+                    Directory.CreateDirectory(fileInformation.LocalFullPath);
                 }
                 downloadResult = await _fileManager.DownloadAndSaveAsync(fileInformation, (DownloadProgressEvtArgs args) => { });
             }
@@ -96,9 +97,9 @@ namespace CalroLia.Commands
                 return Result.Failure(downloadResult.Error);
             }
             
-            var attachments = new[] { new System.IO.FileInfo(fileInformation.FullLocalPathAndFilename) };
+            var attachments = new[] { new FileInfo(fileInformation.FullLocalPathAndFilename) };
             // The file name without its extension becomes the subject line.
-            var emailSubject = System.IO.Path.GetFileNameWithoutExtension(fileInformation.FileName);
+            var emailSubject = Path.GetFileNameWithoutExtension(fileInformation.FileName);
             EmailAddress recipientEmailAddress = null;
             
             // A negative ClientId means there is no client, and a failed address lookup is not
@@ -141,7 +142,7 @@ namespace CalroLia.Commands
         /// Documents and templates use separate unlock endpoints; a call that succeeds but returns
         /// false still counts as a failure.
         /// </summary>
-        private async System.Threading.Tasks.Task<CalroLia.Features.Requests.CommandResult> UnlockDocument(CalroLia.Models.FileInformation fileInformation)
+        private async Task<CommandResult> UnlockDocument(FileInformation fileInformation)
         {
             Result<bool> result;
             
@@ -158,7 +159,7 @@ namespace CalroLia.Commands
             {
                 return result.Value 
                     ? CommandResult.Success() 
-                    : CommandResult.Failure($"Request to unlock document returned false");
+                    : CommandResult.Failure("Request to unlock document returned false");
             }
             return CommandResult.Failure(result.Error);
         }
@@ -166,18 +167,14 @@ namespace CalroLia.Commands
         /// <summary>
         /// Refreshes the document list or the template list, whichever matches the file.
         /// </summary>
-        private async System.Threading.Tasks.Task<CalroLia.Features.Requests.CommandResult> NotifyUsersToRefreshGrids(CalroLia.Models.FileInformation fileInformation)
+        private async Task<CommandResult> NotifyUsersToRefreshGrids(FileInformation fileInformation)
         {
             if (fileInformation.IsADocument)
             {
-                var result = await _galsaLiaOnlineApi.NotifyUsersDocumentListShouldBeRefreshed();
-                return result;
-
+                return await _galsaLiaOnlineApi.NotifyUsersDocumentListShouldBeRefreshed();
             }
 
-            var refreshResult = await _galsaLiaOnlineApi.NotifyUsersTemplateListShouldBeRefreshed();
-            return refreshResult;
-
+            return await _galsaLiaOnlineApi.NotifyUsersTemplateListShouldBeRefreshed();
         }
     }
 }

@@ -70,8 +70,7 @@ namespace CalroLia.Commands
             var numberOfFilesToKeep = _numberOfBackupsToKeepPerFile.Value;
             try
             {
-                var currentFolder = backupFolder;
-                if (!Directory.Exists(currentFolder))
+                if (!Directory.Exists(backupFolder))
                 {
                     return;
                 }
@@ -81,7 +80,7 @@ namespace CalroLia.Commands
                 // shared by every backup of this file, then a wildcard matches any stamp. Only
                 // names as long as this backup's are kept, so backups of a file whose name starts
                 // with this one's are left alone.
-                var matchingFiles = Directory.GetFiles(currentFolder, currentFilenameWithoutExtension.Substring(0, currentFilenameWithoutExtension.Length - identifier.Length) + "*" + Path.GetExtension(nameOfFileToBackup)).ToList()
+                var matchingFiles = Directory.GetFiles(backupFolder, currentFilenameWithoutExtension.Substring(0, currentFilenameWithoutExtension.Length - identifier.Length) + "*" + Path.GetExtension(nameOfFileToBackup)).ToList()
                     .Where(d => Path.GetFileNameWithoutExtension(d).Length == currentFilenameWithoutExtension.Length)
                     .OrderBy(d => d);
                 var numberOfFiles = matchingFiles.Count();

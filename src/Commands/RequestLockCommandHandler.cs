@@ -32,14 +32,13 @@ namespace CalroLia.Commands
                 // If reauthentication fails, this throws rather than returning a failure result.
                 if (!await _authenticator.ReauthenticateUser())
                 {
-                    _logger.Error($"Auth problem. Could not handle request-lock-command query.");
+                    _logger.Error("Auth problem. Could not handle request-lock-command query.");
                     throw new InvalidOperationException("User is not authenticated");
                 }
             }
 
             // Any file type other than the document id is treated as a template.
-            var result = query.FileType == FileTypeIds.Document ? await _galsaLiaOnlineApi.RequestLockForDocumentAsync(query.DatabaseId.Value) : await _galsaLiaOnlineApi.RequestLockForTemplateAsync(query.DatabaseId.Value);
-            return result;
+            return query.FileType == FileTypeIds.Document ? await _galsaLiaOnlineApi.RequestLockForDocumentAsync(query.DatabaseId.Value) : await _galsaLiaOnlineApi.RequestLockForTemplateAsync(query.DatabaseId.Value);
         }
     }
 }

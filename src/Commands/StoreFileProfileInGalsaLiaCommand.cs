@@ -17,7 +17,7 @@ namespace CalroLia.Commands
     {
         public StoreFileProfileInGalsaLiaCommand(FullProfile profile)
         {
-            this.Profile = profile;
+            Profile = profile;
         }
 
         public FullProfile Profile { get; }
@@ -45,7 +45,7 @@ namespace CalroLia.Commands
             {
                 if (!await _authenticator.ReauthenticateUser())
                 {
-                    _logger.Error($"Could not handle Store-File-Profile-In-GalsaLia-Command.");
+                    _logger.Error("Could not handle Store-File-Profile-In-GalsaLia-Command.");
                     throw new InvalidOperationException("User is not authenticated");
                 }
             }
@@ -60,8 +60,7 @@ namespace CalroLia.Commands
 
             // Templates send only filters and the merge-field flag; client, team and status go to
             // documents only.
-            var result = query.Profile.IsForADocument ? await _galsaLiaOnlineApi.CreateDocument(query.Profile.Name, query.Profile.Description, query.Profile.FileToProfile.Size, clientIds, teamIds, filterIds, statusId) : await _galsaLiaOnlineApi.CreateTemplate(query.Profile.Name, query.Profile.Description, query.Profile.FileToProfile.Size, filterIds, query.Profile.HasMergeFields);
-            return result;
+            return query.Profile.IsForADocument ? await _galsaLiaOnlineApi.CreateDocument(query.Profile.Name, query.Profile.Description, query.Profile.FileToProfile.Size, clientIds, teamIds, filterIds, statusId) : await _galsaLiaOnlineApi.CreateTemplate(query.Profile.Name, query.Profile.Description, query.Profile.FileToProfile.Size, filterIds, query.Profile.HasMergeFields);
         }
     }
 }

@@ -8,11 +8,9 @@ namespace CalroLia.Services
     {
         public static void Open(string url)
         {
-            var urlCopy = url;
-
             try
             {
-                Process.Start(urlCopy);
+                Process.Start(url);
             }
             catch (Exception exception)
             {
@@ -23,7 +21,7 @@ namespace CalroLia.Services
                 {
                     try
                     {
-                        Process.Start(new ProcessStartInfo("IExplore.exe", urlCopy));
+                        Process.Start(new ProcessStartInfo("IExplore.exe", url));
                     }
                     catch (Exception)
                     {

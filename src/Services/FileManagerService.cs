@@ -39,8 +39,8 @@ namespace CalroLia.Services
 		{
 			FileInformation? fileInformation;
 
-			// FileType 1 means a template. Every other value is treated as a document.
-			var endpoint = messageParameters.FileType == 1 ? new Uri(_fileServiceBaseUrl.Value, "/Management/GetTemplateInformation/?apikey=YOUR_API_KEY&templateId=" + messageParameters.FileId) :
+			// Every file type other than a template is treated as a document.
+			var endpoint = messageParameters.FileType == FileTypeIds.Template ? new Uri(_fileServiceBaseUrl.Value, "/Management/GetTemplateInformation/?apikey=YOUR_API_KEY&templateId=" + messageParameters.FileId) :
 				new Uri(_fileServiceBaseUrl.Value, "/Management/GetDocumentInformation/?apikey=YOUR_API_KEY&documentId=" + messageParameters.FileId);
 
 			try

@@ -22,7 +22,7 @@ namespace CalroLia.Services
     /// is lock-checked, backed up and uploaded. Monitoring ends on the first save failure, a lost
     /// lock, a missing file or after a day.
     /// </summary>
-    public class FileMonitor : Services.ProcessMessaging
+    public class FileMonitor : ProcessMessaging
     {
         private DateTime _fileLastWriteDateTime;
         private bool _shouldStopMonitoring;
@@ -130,7 +130,7 @@ namespace CalroLia.Services
                         // not advanced.
                         if (Common.TryGetStream(FileInformation.FullLocalPathAndFilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, out fileStream))
                         {
-                            var localFileSha1 = Helpers.Common.GetSha1ForStream(fileStream);
+                            var localFileSha1 = Common.GetSha1ForStream(fileStream);
                             // Comparing the hash to the downloaded version's Sha1 skips saves that
                             // changed only the timestamp. The baseline time is advanced only when
                             // content differs, so an unchanged save is hashed again on every tick.
@@ -181,7 +181,7 @@ namespace CalroLia.Services
                 }
                 else
                 {
-                    var result = await (IoC.Resolve<Features.Authentication.LoginFormService>()).Show();
+                    var result = await IoC.Resolve<LoginFormService>().Show();
                     // DialogResult.None is treated as success, the same as OK. Any other result,
                     // such as Cancel, stops monitoring and releases the lock.
                     if (result is not (DialogResult.OK or DialogResult.None))
@@ -301,7 +301,7 @@ namespace CalroLia.Services
             }
             else
             {
-                var result = await (IoC.Resolve<Features.Authentication.LoginFormService>()).Show();
+                var result = await IoC.Resolve<LoginFormService>().Show();
                 if (result is DialogResult.OK or DialogResult.None) return;
             }
 

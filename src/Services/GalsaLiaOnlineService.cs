@@ -55,10 +55,8 @@ namespace CalroLia.Services
                 request.Headers
                     .TryAddWithoutValidation("Authorization", "Bearer " + token);
 
-                var response = await _httpClient.SendAsync(request)
+                return await _httpClient.SendAsync(request)
                     .ConfigureAwait(false);
-
-                return response;
             }
             catch (Exception ex)
             {
@@ -87,9 +85,7 @@ namespace CalroLia.Services
                     Encoding.UTF8,
                     "application/json");
 
-                var response = await _httpClient.SendAsync(request);
-
-                return response;
+                return await _httpClient.SendAsync(request);
             }
             catch (Exception ex)
             {
@@ -115,9 +111,7 @@ namespace CalroLia.Services
 
                 request.Content = content;
 
-                var response = await _httpClient.SendAsync(request);
-
-                return response;
+                return await _httpClient.SendAsync(request);
             }
             catch (Exception ex)
             {
@@ -629,8 +623,7 @@ namespace CalroLia.Services
                 // endpoint, which is read as an array.
                 var apiResponse = GetDeserialisedResult<FileEntityDto>(responseContent);
 
-                var result = apiResponse;
-                return DatabaseId.Create(result.Id);
+                return DatabaseId.Create(apiResponse.Id);
             }
             catch (HttpRequestException hre)
             {
@@ -866,7 +859,7 @@ namespace CalroLia.Services
             }
             catch (Exception e)
             {
-                _logger.Error(e, "Failed to get last editor audit for {TocumentId}", documentId);
+                _logger.Error(e, "Failed to get last editor audit for {DocumentId}", documentId);
 
                 return Result.Failure<LastEditor>("Failed to get last editor audit");
             }

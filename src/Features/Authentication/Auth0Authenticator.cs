@@ -109,8 +109,7 @@ namespace CalroLia.Features.Authentication
                     }
                 }
 
-                var idToken = await _loginClient.GetTokenAsync();
-                return idToken;
+                return await _loginClient.GetTokenAsync();
             }
             catch (Exception e)
             {

@@ -171,8 +171,7 @@ namespace CalroLia.Features.Authentication
         {
             var loginTask = Task.Run(() => _authClient.AttemptLoginAsync());
             loginTask.Wait();
-            var loginResult = loginTask.GetAwaiter().GetResult();
-            return loginResult;
+            return loginTask.GetAwaiter().GetResult();
         }
 
         public void Logout()

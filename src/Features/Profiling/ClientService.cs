@@ -57,8 +57,7 @@ namespace CalroLia.Features.Profiling
         private async Task<Maybe<Client[]>> GetClients()
         {
             Log.Debug("Retrieving client records from server. Service Hash {HashCode}", GetHashCode());
-            var clients = await _galsaLiaOnlineApi.GetAllClients().ConfigureAwait(false);
-            return clients;
+            return await _galsaLiaOnlineApi.GetAllClients().ConfigureAwait(false);
         }
 
         private static Result<Client[]> SortAscendingByName(IEnumerable<Client> clients)

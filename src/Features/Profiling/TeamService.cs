@@ -52,8 +52,7 @@ namespace CalroLia.Features.Profiling
         private async Task<Maybe<Team[]>> GetTeams()
         {
             Log.Debug("Retrieving team records from server. Service Hash {HashCode}", GetHashCode());
-            var teams = await _galsaLiaOnlineApi.GetAllTeams().ConfigureAwait(false);
-            return teams;
+            return await _galsaLiaOnlineApi.GetAllTeams().ConfigureAwait(false);
         }
 
         private static Result<Team[]> SortAscendingByName(IEnumerable<Team> teams)

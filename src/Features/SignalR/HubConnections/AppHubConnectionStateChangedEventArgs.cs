@@ -1,4 +1,5 @@
 using System;
+using Microsoft.AspNet.SignalR.Client;
 
 namespace CalroLia.Features.SignalR.HubConnections
 {
@@ -8,13 +9,13 @@ namespace CalroLia.Features.SignalR.HubConnections
     public class AppHubConnectionStateChangedEventArgs : EventArgs
     {
 
-        public AppHubConnectionStateChangedEventArgs(Microsoft.AspNet.SignalR.Client.ConnectionState newState, Microsoft.AspNet.SignalR.Client.ConnectionState oldState)
+        public AppHubConnectionStateChangedEventArgs(ConnectionState newState, ConnectionState oldState)
         {
             NewState = newState;
             OldState = oldState;
         }
 
-        public Microsoft.AspNet.SignalR.Client.ConnectionState NewState { get; private set; }
-        public Microsoft.AspNet.SignalR.Client.ConnectionState OldState { get; private set; }
+        public ConnectionState NewState { get; private set; }
+        public ConnectionState OldState { get; private set; }
     }
 }
